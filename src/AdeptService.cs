@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+
+namespace skill.adept
+{
+    class AdeptService
+    {
+        private static readonly AdeptService _instance = new AdeptService();
+
+        private List<string> _skillEnviroments = new List<string>() { "dev", "stage", "prod" };
+        private string _host;
+        private Boolean _devEnvironment = true;
+
+        public Boolean DevEnvironment { get { return this._devEnvironment; } }
+
+        private AdeptService()
+        {
+            this.LoadData();
+        }
+
+        public static AdeptService GetInstance()
+        {
+            return _instance;
+        }
+
+        private void LoadData()
+        {
+            LicenseFacade licenseFacade = LicenseFacade.GetInstance();
+            while (_host == null)
+            {
+                if (licenseFacade != null)
+                {
+                    _host = _skillEnviroments[2];
+                    var translate = new Dictionary<String, String>() {
+                        { "dev", "dev" },
+                        { "stage", "dev" },
+                        { "prod", "app" }
+                    };
+                    _devEnvironment = false;
+                    var environment = licenseFacade.Environment?.type;
+                    if (environment != null)
+                    {
+                        environment = environment.ToLower();
+                        if (translate.ContainsKey(environment))
+                        {
+                            _host = translate[environment];
+                            _devEnvironment = environment == _skillEnviroments[0] || environment == _skillEnviroments[1];
+                        }
+                    }
+                }
+            }
+        }
+
+        public String GetHost()
+        {
+            return $"https://{this._host}.addon-portal.example/";
+        }
+    }
+}

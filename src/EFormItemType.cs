@@ -1,0 +1,21 @@
+using System.Windows.Forms;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.NetworkInformation;
+using System.IO.Compression;
+using System.Management;
+using skill.adept;
+
+namespace skill.adept
+{
+	internal enum EFormItemType
+	{
+		/// <summary>
+		/// Numbering starts at 1, so the default value 0 matches no member and marks an unset item
+		/// type.
+		/// </summary>
+		EditText = 1,
+		ComboBox,
+		UserDataSource
+	}
+}

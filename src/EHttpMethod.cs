@@ -1,0 +1,18 @@
+using System.IO.Compression;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using Newtonsoft.Json;
+
+namespace skill.adept
+{
+	internal enum EHttpMethod
+	{
+		/// <summary>
+		/// Starts at 1, so a zero value names no verb; later members follow in order.
+		/// </summary>
+		GET = 1,
+		POST,
+		PUT,
+		DELETE
+	}
+}

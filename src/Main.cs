@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
+using SAPbouiCOM;
+using System.Threading;
+using skill.adept.core;
+using skill.adept.modules.financials.menu;
+
+namespace skill.adept
+{
+    /// <summary>
+    ///  The Main Addon definition
+    /// </summary>
+    public class Main
+    {
+
+        public void Run()
+        {
+            try
+            {
+                // Create Form Object
+                SKILL_Adept_Mngt _form = new SKILL_Adept_Mngt();
+                SapB1Args _args = new SapB1Args { Form = null };
+
+                DirectoryInfo dir = new DirectoryInfo(Environment.CurrentDirectory);
+                var subdirectoryEntries = dir.GetDirectories("skill.adept.*");
+                foreach (DirectoryInfo dirSubdirectory in subdirectoryEntries)
+                {
+                    this.ExtensionFolderMessage("Extension " + dirSubdirectory.Name + " activated");
+                }
+                
+                if (!AppMenuModule.InitializeMenu())
+                {
+                    this.ExtensionFolderMessage("Menu Error.");
+                }
+
+                SapB1Helpers.ActiveSapApp.StatusBar.SetText("Adept Tax Numbers...", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Warning);
+
+                core.AdeptService.GetInstance().InstallPatchData();
+
+                SapB1Helpers.ActiveSapApp.StatusBar.SetText("Adept Tax Numbers Complete.", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
+
+                core.APIFacade.GetInstance().StartData();
+
+                core.Helpers.Log("B1 Application Done.");
+                skill.adept.modules.financials.sales.SalesModule.GetInstance().Prepare();
+                core.Helpers.Log("Financial Application Done.");
+
+                if (!File.Exists(Assembly.GetExecutingAssembly().Location + "\\..\\LOCALS\\adept.cfg"))
+                {
+                    SapB1Helpers.ActiveSapApp.StatusBar.SetText("Chose your Adept enviroment for this B1CompanyID...", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Warning);
+                    new SKILL_Adept_Mngt_Enviroment().OpenForm();
+                }
+                else
+                {
+                    try
+                    {
+                        // Restore Module Folders with patch changed while is closed
+                        HttpUtils utils = new HttpUtils("https://app.addon-portal.example/modules/allHash");
+                        var aux = utils.GetData();
+                        Dictionary<string, object> moduleList = JsonConvert.DeserializeObject<Dictionary<string, object>>(aux);
+
+                        foreach (var service in moduleList.Select(m => m.Key))
+                        {
+                            AdeptService main = AdeptService.GetInstance();
+                            string url = $"{main.GetHost()}api/modules/{service}/hash";
+
+                            HttpUtils serviceUtils = new HttpUtils(url);
+                            var moduleData = serviceUtils.GetData();
+                            ModuleHash chunk = JsonConvert.DeserializeObject<ModuleHash>(moduleData);
+                            Boolean isLatestVersion = Utils.findIfModuleIsLatestVersion(service, chunk.hash);
+                            Debug.WriteLine(service + " - New Server version: " + chunk.hash + " is latest version? " + isLatestVersion);
+                            if (!isLatestVersion)
+                            {
+                                new SKILL_Adept_Mngt().Execute(_args);
+                            }
+                        }
+                    }
+                    catch(Exception ex)
+                    {
+                        Console.Write(ex.Message);
+                    }
+                }
+
+                SapB1Helpers.ActiveSapApp.StatusBar.SetText("Adept Completed.", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
+            }
+            catch (Exception e)
+            {
+                core.Helpers.Log(e.Message);
+            }
+        }
+
+        private void ExtensionFolderMessage(String message)
+        {
+            var timer = new System.Timers.Timer();
+            timer.Interval = 3000;
+            timer.Elapsed += delegate
+            {
+                SapB1Helpers.ActiveSapApp.StatusBar.SetText(message, BoMessageTime.bmt_Medium, BoStatusBarMessageType.smt_Warning);
+                timer.Stop();
+            };
+            timer.Start();
+        }
+
+        private string GetVersion()
+        {
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        }
+    }
+}

@@ -1,0 +1,439 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using skill.adept.bridge;
+namespace skill.adept
+{
+	internal class ModuleFacade
+	{
+		private static readonly ModuleFacade _instance;
+
+		private List<AdpModule> _database;
+
+		private List<AdpModule> _api;
+
+		private List<AdpModule> _chunks;
+
+		private DtoModuleCollection _versions;
+
+		private bool _corruptedFile;
+
+		public DtoModuleCollection Versions
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				if (_versions == null)
+				{
+					_versions = new DtoModuleCollection
+					{
+						modules = new List<DtoModule>()
+					};
+				}
+				if (_database != null)
+				{
+					_database.ForEach(delegate(AdpModule item)
+					{
+						if (_versions.modules.Count((DtoModule x) => true) == 0)
+						{
+							DtoModule dtoModule = new DtoModule();
+							dtoModule.name = item.Name;
+							dtoModule.version = item.Version;
+							dtoModule.branch = item.Branch;
+							dtoModule.flagged = item.Flagged;
+							dtoModule.type = item.Type;
+							DtoModule item2 = dtoModule;
+							_versions.modules.Add(item2);
+						}
+						DtoModule chunk;
+						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.Name) != null)
+						{
+							IEnumerable<DtoModule> source = _versions.modules.Where((DtoModule x) => x.name == item.Name && x.type == item.Type);
+							if (source.Count((DtoModule x) => true) != 0)
+							{
+								return;
+							}
+							DtoModule dtoModule2 = new DtoModule();
+							dtoModule2.name = item.Name;
+							dtoModule2.version = item.Version;
+							dtoModule2.branch = item.Branch;
+							dtoModule2.flagged = item.Flagged;
+							dtoModule2.type = item.Type;
+							chunk = dtoModule2;
+							_versions.modules.Add(chunk);
+						}
+					});
+				}
+				return _versions;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static ModuleFacade()
+		{
+			_instance = new ModuleFacade();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private ModuleFacade()
+		{
+			Load();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static ModuleFacade GetInstance()
+		{
+			return _instance;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void Load()
+		{
+			_api = new List<AdpModule>();
+			_database = new List<AdpModule>();
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Loading modules", TraceEventType.Information);
+			GetVersions();
+			InitModulesFromFolder(ConfigFacade.GetInstance().DevPath);
+			InitModulesFromFolder(ConfigFacade.GetInstance().AddOnPath);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetData(List<AdpModule> content)
+		{
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Parse module from api", TraceEventType.Information);
+			_api = content;
+			ConfigFacade.GetInstance().IsFirstTime = false;
+			LoadFiles(checkDb: true);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void GetChunks()
+		{
+			_chunks = DaoSQLite.GetInstance().GetModules();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void GetVersions()
+		{
+			_database = DaoSQLite.GetInstance().GetModules();
+			ConfigFacade.GetInstance().IsFirstTime = _database.Count == 0;
+			if (_database.Count != 0)
+			{
+				return;
+			}
+			try
+			{
+				NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Parse module from file", TraceEventType.Information);
+				using FileStream stream = new FileStream(ConfigFacade.GetInstance().JsonFilePath, FileMode.Open, FileAccess.Read);
+				StreamReader streamReader = new StreamReader(stream);
+				try
+				{
+					string value = streamReader.ReadToEnd();
+					_database = (JsonConvert.DeserializeObject<List<AdpModule>>(value) ?? new List<AdpModule>());
+					_database.ForEach(delegate(AdpModule item)
+					{
+						DaoSQLite.GetInstance().SaveModule(item);
+					});
+					_chunks.ForEach(delegate(AdpModule item)
+					{
+						DaoSQLite.GetInstance().SaveChunk(new AdpChunk
+						{
+							Bundle = item.Name,
+							ChunkNumber = item.Chunks,
+							LastChunk = 0,
+							Type = item.Type
+						});
+					});
+				}
+				finally
+				{
+					streamReader.Dispose();
+				}
+			}
+			catch (Exception ex)
+			{
+				NlogFacade.GetInstance().Logger(LogLevel.Error, "ModuleFacade: " + ex.Message, TraceEventType.Error);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void LoadFiles(bool checkDb)
+		{
+			if (_corruptedFile)
+			{
+				GetVersions();
+			}
+			if (checkDb)
+			{
+				GetChunks();
+			}
+			List<AdpModule> list = new List<AdpModule>();
+			if (!ConfigFacade.GetInstance().IsFirstTime)
+			{
+				_api.ForEach(delegate(AdpModule item)
+				{
+					AdpModule adpModule = _database.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type);
+					if (!(item.Type == "Dev"))
+					{
+						if (adpModule == null || item.Version != adpModule.Version)
+						{
+							list.Add(item);
+						}
+					}
+					else if (_chunks.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type) == null)
+					{
+						list.Add(item);
+					}
+				});
+			}
+			else
+			{
+				list = _api;
+			}
+			if (list.Count == 0)
+			{
+				if (Environment.GetCommandLineArgs().Length > 1 && (Environment.GetCommandLineArgs()[1] == "--noupdate" || Environment.GetCommandLineArgs()[1] == "--safeupdate"))
+				{
+					return;
+				}
+				OperatorFacade.GetInstance().KillProcess();
+				OperatorFacade.GetInstance().RunProcess(AppDomain.CurrentDomain.BaseDirectory, "runner.exe");
+				Environment.Exit(0);
+				return;
+			}
+			list.ForEach(delegate(AdpModule item)
+			{
+				Thread.Sleep(1);
+				AdpModule adpModule3 = _chunks.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type);
+				if (adpModule3 != null && adpModule3.LastChunk == item.Chunks)
+				{
+					return;
+				}
+				int chunk = (adpModule3 == null) ? 1 : (adpModule3.LastChunk + 1);
+				using OperatorFacade operatorFacade = new OperatorFacade(chunk);
+				ModuleBase moduleBase = operatorFacade.Do(item);
+				if (moduleBase != null)
+				{
+					MessageBox.Show("Error to download " + item.Name + " | error: " + moduleBase.cause, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					Environment.Exit(0);
+				}
+			});
+			if (_corruptedFile)
+			{
+				if (_api == null)
+				{
+					NlogFacade.GetInstance().Logger(LogLevel.Error, "ModuleFacade: API ERROR! Returt to old file!", TraceEventType.Error);
+				}
+				Thread.Sleep(1);
+				new FileInfo(ConfigFacade.GetInstance().JsonFilePath).CopyTo(ConfigFacade.GetInstance().JsonNewPath);
+				_database.ForEach(delegate(AdpModule item)
+				{
+					DaoSQLite.GetInstance().SaveModule(item);
+				});
+				_chunks.ForEach(delegate(AdpModule item)
+				{
+					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
+					{
+						Bundle = item.Name,
+						ChunkNumber = item.Chunks,
+						LastChunk = item.Chunks,
+						Type = item.Type
+					});
+				});
+				LoadFiles(checkDb: false);
+			}
+			else
+			{
+				DaoSQLite.GetInstance().VacuumDb();
+				RemoveFiles();
+				ExportFiles();
+				NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to save info", TraceEventType.Information);
+				GetVersions();
+				InitAddOns();
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void RemoveFiles()
+		{
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to include new modules", TraceEventType.Information);
+			List<IGrouping<string, AdpModule>> list = (from item in _api
+				group item by item.Name).ToList();
+			list.ForEach(delegate(IGrouping<string, AdpModule> group)
+			{
+				if (group.Count() > 1)
+				{
+					string[] files = Directory.GetFiles(group.Last().Path, group.Last().Name + ".*");
+					foreach (string path in files)
+					{
+						File.Delete(path);
+					}
+				}
+			});
+			List<string> moduleListFromFolder = OperatorFacade.GetInstance().GetModuleListFromFolder();
+			(from item in _api
+				where !moduleListFromFolder.Contains(item.Name + ".dll")
+				select item).ToList().ForEach(delegate(AdpModule item)
+			{
+				NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: include the module " + item.Name, TraceEventType.Information);
+				File.Delete(item.Path + "/" + item.Name + ".dll");
+				if (item.Type == "Dev")
+				{
+					File.Delete(item.Path + "/" + item.Name + ".js");
+				}
+			});
+			GetVersions();
+			List<AdpModule> list2 = (from item in _database
+				where !moduleListFromFolder.Contains(item.Name + ".dll")
+				where item.Type == "Lib"
+				where !_api.Any((AdpModule x) => x.Name == item.Name && x.Type == item.Type)
+				select item).ToList();
+			list2.ForEach(delegate(AdpModule item)
+			{
+				File.Delete(item.Path + "/" + item.Name + ".dll");
+			});
+			List<AdpModule> list3 = _database.Where((AdpModule item) => moduleListFromFolder.Contains(item.Name + ".dll") && item.Type == "Lib" && !_api.Any((AdpModule x) => x.Name == item.Name && x.Type == item.Type)).ToList();
+			list3.ForEach(delegate(AdpModule item)
+			{
+				DaoSQLite.GetInstance().DeleteModule(item);
+			});
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void ExportFiles()
+		{
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extract files [1/2]" + ConfigFacade.GetInstance().DataPath, TraceEventType.Information);
+			string[] files = Directory.GetFiles(ConfigFacade.GetInstance().DataPath + "/", "*.*");
+			foreach (string path in files)
+			{
+				try
+				{
+					using ZipArchive zipArchive = ZipFile.Open(new FileInfo(path).FullName, ZipArchiveMode.Read);
+					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extract file [2/2]" + zipArchive.Entries.First().Name, TraceEventType.Information);
+					ZipArchiveEntry zipArchiveEntry = zipArchive.Entries.FirstOrDefault((ZipArchiveEntry zip) => new FileInfo(zip.Name).Extension == ".dll" || new FileInfo(zip.Name).Extension == ".js" || new FileInfo(zip.Name).Extension == ".ejs");
+					ZipArchiveEntry zipArchiveEntry2 = zipArchive.Entries.SingleOrDefault((ZipArchiveEntry zip) => new FileInfo(zip.Name).Extension == ".json");
+					if (zipArchiveEntry == null)
+					{
+						continue;
+					}
+					if (zipArchiveEntry2 != null)
+					{
+						using StreamReader streamReader = new StreamReader(zipArchiveEntry2.Open());
+						string value = streamReader.ReadToEnd();
+						AdpModule item = JsonConvert.DeserializeObject<AdpModule>(value);
+						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to SaveModule" + item.Name, TraceEventType.Information);
+						DaoSQLite.GetInstance().SaveModule(item);
+					}
+					string name;
+					if (zipArchiveEntry.Name.Contains(".js"))
+					{
+						name = zipArchiveEntry.Name;
+					}
+					else
+					{
+						string name2;
+						if (!zipArchiveEntry.Name.Contains(".ejs"))
+						{
+							name2 = zipArchiveEntry.Name.Replace(".dll", "");
+						}
+						else
+						{
+							name = zipArchiveEntry.Name;
+							name2 = name;
+						}
+						name = name2;
+					}
+					string text = ConfigFacade.GetInstance().DevPath + "/" + name;
+					if (zipArchiveEntry.Name.Contains(".dll"))
+					{
+						text = ConfigFacade.GetInstance().LibPath + "/" + name;
+					}
+					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + text, TraceEventType.Information);
+					zipArchiveEntry.ExtractToFile(text);
+					if (zipArchiveEntry.Name.Contains("ejs"))
+					{
+						string text2 = text.Replace(".ejs", ".js");
+						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + text2, TraceEventType.Information);
+						File.Copy(text, text2, overwrite: true);
+						File.Delete(text);
+					}
+					if (_corruptedFile)
+					{
+						File.Delete(path);
+						continue;
+					}
+					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
+					{
+						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						ChunkNumber = 0,
+						LastChunk = int.Parse(Regex.Match(new FileInfo(path).ToString(), "(\\d+)(?!.*\\d)").ToString()),
+						Type = "Dev"
+					});
+				}
+				catch (InvalidDataException ex)
+				{
+					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
+					{
+						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						ChunkNumber = 1,
+						LastChunk = 0,
+						Type = "Dev"
+					});
+					MessageBox.Show(ex.Message);
+					LoadFiles(checkDb: false);
+				}
+				catch (Exception ex2)
+				{
+					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
+					{
+						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						ChunkNumber = 1,
+						LastChunk = 0,
+						Type = "Dev"
+					});
+					MessageBox.Show(ex2.Message);
+					LoadFiles(checkDb: false);
+				}
+			}
+			_database = DaoSQLite.GetInstance().GetModules();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void InitModulesFromFolder(string folder)
+		{
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Populate module data from " + folder, TraceEventType.Information);
+			string modulePath = ConfigFacade.GetInstance().DataPath + "/";
+			List<string> moduleListFromFolder = OperatorFacade.GetInstance().GetModuleListFromFolder();
+			moduleListFromFolder.ForEach(delegate(string item)
+			{
+				if (item.EndsWith(".dll"))
+				{
+					bool productInstance = new FileInfo(modulePath + item.Replace(".dll", ".json")).Exists;
+					if (!(item.Replace(".dll", ".json") == "skill.adept.bridge.json"))
+					{
+						EAdpMode eAdpMode = EAdpMode.ADDON;
+						if (ConfigFacade.GetInstance().AddOnPath == folder)
+						{
+							eAdpMode = ((ConfigFacade.GetInstance().DevPath != folder) ? EAdpMode.LIB : EAdpMode.DEV);
+						}
+						OperatorFacade.GetInstance().ParseModuleFromBinAndSave(folder + item, productInstance, eAdpMode);
+					}
+				}
+			});
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void InitAddOns()
+		{
+			LogMessageParser.GetInstance().LoadAddOn();
+		}
+	}
+}

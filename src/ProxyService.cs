@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Newtonsoft.Json;
+using skill.adept.bridge;
+namespace skill.adept
+{
+	internal class ProxyService
+	{
+		private static readonly ProxyService _instance;
+
+		private AdpProxy _dbProxy;
+
+		public AdpProxy DbProxy
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				if (_dbProxy == null)
+				{
+					Load();
+				}
+				return _dbProxy;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static ProxyService()
+		{
+			_instance = new ProxyService();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private ProxyService()
+		{
+			Load();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static ProxyService GetInstance()
+		{
+			return _instance;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void Load()
+		{
+			_dbProxy = DaoSQLite.GetInstance().GetProxy();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public WebProxy Get()
+		{
+			if (_dbProxy == null)
+			{
+				return null;
+			}
+			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ProxyService: Loading local proxy", TraceEventType.Information);
+			string empty = string.Empty;
+			AdpProxyFto fto = default(AdpProxyFto);
+			bool flag = false;
+			if (ProxyService.GetInstance().DbProxy.CredentialsEnable == 1 && ProxyService.GetInstance().DbProxy.CredentialsEncodeFto != null)
+			{
+				try
+				{
+					fto = JsonConvert.DeserializeObject<AdpProxyFto>(Encoding.UTF8.GetString(Convert.FromBase64String(ProxyService.GetInstance().DbProxy.CredentialsEncodeFto)));
+					if (fto.Credentials != null)
+					{
+						flag = true;
+					}
+					if (fto.Login != null)
+					{
+						flag = true;
+					}
+				}
+				catch (Exception)
+				{
+					flag = false;
+				}
+			}
+			if (flag)
+			{
+				if (fto.Credentials != null && fto.Credentials.Length == 64)
+				{
+					empty = fto.Credentials;
+				}
+				else
+				{
+					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ProxyService: Encrypting password", TraceEventType.Information);
+					empty = BitConverter.ToString(new GostDigest(new KeyParameter(Encoding.UTF8.GetBytes(ConfigFacade.GetInstance().GostKeyHmac))).ComputeHmac(Encoding.UTF8.GetBytes(fto.Password))).Replace("-", "").ToLower();
+				}
+			}
+			NetworkCredential credentials = (empty != string.Empty) ? new NetworkCredential(fto.Login, empty) : null;
+			if ((ProxyService.GetInstance().DbProxy.CredentialsEnable == 1 && ProxyService.GetInstance().DbProxy.ManualProxy == 1) || ProxyService.GetInstance().DbProxy.AutomaticProxy == 1)
+			{
+				if (ProxyService.GetInstance().DbProxy.ManualProxy == 1)
+				{
+					return new WebProxy(ProxyService.GetInstance().DbProxy.ManualProxyAddress, ProxyService.GetInstance().DbProxy.ManualProxyPort)
+					{
+						Credentials = credentials
+					};
+				}
+				return new WebProxy(ProxyService.GetInstance().DbProxy.AutomaticProxyAddress)
+				{
+					Credentials = credentials
+				};
+			}
+			if (empty != string.Empty)
+			{
+				return new WebProxy
+				{
+					Credentials = credentials
+				};
+			}
+			return new WebProxy();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Save(AdpProxy data)
+		{
+			DaoSQLite.GetInstance().SaveProxy(data);
+		}
+	}
+}
