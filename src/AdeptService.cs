@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using skill.adept.bridge;
 
 namespace skill.adept
 {
@@ -51,9 +52,18 @@ namespace skill.adept
             }
         }
 
+        /// <summary>
+        /// Reads the company's VAT numbers from the DI API into SapB1.Info.
+        /// </summary>
+        public void InstallPatchData()
+        {
+            SapB1 sap = SapB1.GetInstance();
+            sap.Info.VatNumber = new HashSet<string>(sap.GetVatNumber());
+        }
+
         public String GetHost()
         {
-            return $"https://{this._host}.addon-portal.example/";
+            return string.Format(ConfigFacade.GetInstance().PortalUrl, this._host);
         }
     }
 }

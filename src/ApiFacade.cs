@@ -34,7 +34,7 @@ namespace skill.adept
             {
                 //Get response from modules/
                 HttpResult getResult = await utils.GetDataWithBearer();
-                response = getResult.content;
+                response = getResult.Content;
             }
             catch (Exception)
             {
@@ -69,7 +69,7 @@ namespace skill.adept
             {
                 //Get response from modules/
                 HttpResult getResult = await utils.GetDataWithBearer();
-                response = getResult.content;
+                response = getResult.Content;
             }
             catch (Exception)
             {

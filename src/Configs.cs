@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Management;
 using System.Reflection;
 
@@ -35,6 +37,7 @@ namespace skill.adept
 
         private Configs()
         {
+            this.Load();
         }
 
         public static Configs GetInstance()
@@ -44,6 +47,24 @@ namespace skill.adept
 
         private void Load()
         {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            this._paths = new PathsApp
+            {
+                Base = folder,
+                MyDocuments = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                Log = Path.Combine(folder, "LOGS"),
+                AddOns = Path.Combine(folder, "MODULES"),
+                Temp = Path.GetTempPath()
+            };
+
+            Process process = Process.GetCurrentProcess();
+            this._machineName = Environment.MachineName;
+            this._processName = process.ProcessName;
+            this._pid = process.Id.ToString();
+            this._loggedUser = Environment.UserDomainName + "\\" + Environment.UserName;
+            this._addonVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            this._qtyActiveProcess = Process.GetProcessesByName(process.ProcessName).Length;
+            this._debugMode = Debugger.IsAttached;
         }
 
         public string GetProcessOwner(int processId)

@@ -16,6 +16,7 @@ namespace skill.adept
 		/// </summary>
 		EditText = 1,
 		ComboBox,
-		UserDataSource
+		UserDataSource,
+		CheckBox
 	}
 }

@@ -17,6 +17,8 @@ namespace skill.adept
 
         private EncryptionUtils()
         {
+            this.ENCRYPTION_KEY = skill.adept.bridge.ConfigFacade.GetInstance().EncryptionKey;
+            this.SALT = skill.adept.bridge.ConfigFacade.GetInstance().EncryptionSalt;
         }
 
         public static EncryptionUtils GetInstance()

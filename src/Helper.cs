@@ -12,7 +12,8 @@ namespace skill.adept
     {
         public static string GetMd5Hash(string _input)
         {
-            return null;
+            using (var md5 = MD5.Create())
+                return Convert.ToBase64String(md5.ComputeHash(Encoding.UTF8.GetBytes(_input)));
         }
 
         /// <summary>
@@ -110,7 +111,17 @@ namespace skill.adept
 
         public static bool HasWriteAccessToFolder(string folderPath)
         {
-            return true;
+            try
+            {
+                string file = Path.Combine(folderPath, Path.GetRandomFileName());
+                File.WriteAllText(file, "");
+                File.Delete(file);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static string ParserForHana(string _query)

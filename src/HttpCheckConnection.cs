@@ -16,6 +16,7 @@ namespace skill.adept
 
         private HttpCheckConnection() {
             this._newLine = Environment.NewLine;
+            this._url = string.Format(skill.adept.bridge.ConfigFacade.GetInstance().PortalUrl, "app");
         }
 
         public static HttpCheckConnection GetInstance()

@@ -14,6 +14,11 @@ namespace skill.adept
         private string _url;
         private Dictionary<string, string> _headers;
 
+        public HttpUtils(string url)
+        {
+            this._url = url;
+        }
+
         public HttpUtils(string host, string url)
         {
             this._host = host;
@@ -73,6 +78,17 @@ namespace skill.adept
             }
 
             return result;
+        }
+
+        public string GetData()
+        {
+            return this.Get().Result.Content;
+        }
+
+        public Task<HttpResult> GetDataWithBearer()
+        {
+            this._headers = new Dictionary<string, string> { { "Authorization", "Bearer " + skill.adept.bridge.ConfigFacade.GetInstance().Token } };
+            return this.Get();
         }
 
         public async Task<HttpResult> Get()

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
 
 namespace skill.adept
 {
@@ -21,6 +24,14 @@ namespace skill.adept
         private void Load()
         {
             this._service = new LicenseService();
+            string file = Assembly.GetExecutingAssembly().Location + "\\..\\LOCALS\\adept.cfg";
+            if (File.Exists(file))
+                this._environment = JsonConvert.DeserializeObject<AdpEnvironment>(File.ReadAllText(file));
+        }
+
+        public String CheckLicense(String module, String vatNumber, String token)
+        {
+            return this._service.CheckLicense(module, vatNumber, token);
         }
 
         public void SetData(List<AdpLicense> license, AdpEnvironment env)

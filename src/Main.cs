@@ -7,7 +7,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using SAPbouiCOM;
 using System.Threading;
-using skill.adept.core;
+using skill.adept.bridge;
 using skill.adept.modules.financials.menu;
 
 namespace skill.adept
@@ -40,15 +40,15 @@ namespace skill.adept
 
                 SapB1Helpers.ActiveSapApp.StatusBar.SetText("Adept Tax Numbers...", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Warning);
 
-                core.AdeptService.GetInstance().InstallPatchData();
+                AdeptService.GetInstance().InstallPatchData();
 
                 SapB1Helpers.ActiveSapApp.StatusBar.SetText("Adept Tax Numbers Complete.", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Success);
 
-                core.APIFacade.GetInstance().StartData();
+                ApiFacade.GetInstance().StartData();
 
-                core.Helpers.Log("B1 Application Done.");
+                Helpers.Log("B1 Application Done.");
                 skill.adept.modules.financials.sales.SalesModule.GetInstance().Prepare();
-                core.Helpers.Log("Financial Application Done.");
+                Helpers.Log("Financial Application Done.");
 
                 if (!File.Exists(Assembly.GetExecutingAssembly().Location + "\\..\\LOCALS\\adept.cfg"))
                 {
@@ -60,7 +60,7 @@ namespace skill.adept
                     try
                     {
                         // Restore Module Folders with patch changed while is closed
-                        HttpUtils utils = new HttpUtils("https://app.addon-portal.example/modules/allHash");
+                        HttpUtils utils = new HttpUtils(string.Format(ConfigFacade.GetInstance().PortalUrl, "app") + "modules/allHash");
                         var aux = utils.GetData();
                         Dictionary<string, object> moduleList = JsonConvert.DeserializeObject<Dictionary<string, object>>(aux);
 
@@ -76,7 +76,8 @@ namespace skill.adept
                             Debug.WriteLine(service + " - New Server version: " + chunk.hash + " is latest version? " + isLatestVersion);
                             if (!isLatestVersion)
                             {
-                                new SKILL_Adept_Mngt().Execute(_args);
+                                _form.OpenForm();
+                                break;
                             }
                         }
                     }
@@ -90,7 +91,7 @@ namespace skill.adept
             }
             catch (Exception e)
             {
-                core.Helpers.Log(e.Message);
+                Helpers.Log(e.Message);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 
 namespace skill.adept
@@ -7,7 +8,9 @@ namespace skill.adept
     {
         public static string GetEmbeddedResource(this Assembly assembly, string resourceName)
         {
-            return null;
+            using (Stream stream = assembly.GetManifestResourceStream(FormatResourceName(assembly, resourceName)))
+            using (StreamReader reader = new StreamReader(stream))
+                return reader.ReadToEnd();
         }
 
         private static string FormatResourceName(Assembly assembly, string resourceName)

@@ -21,6 +21,7 @@ namespace skill.adept
         public void OpenForm()
         {
             SapB1Helpers.ActiveSapApp.OpenForm(BoFormObjectEnum.fo_Resource, "SKILL_Adept_Mngt_Form", null);
+            this.LoadGridModules(SapB1Helpers.GetFormUID("SKILL_Adept_Mngt_Form"));
         }
 
         private string GetURL()
@@ -61,7 +62,7 @@ namespace skill.adept
                     grid.DataTable.SetValue("serverVersion", i, item.serverVersion);
 
                     if (item.localVersion == "0.0")
-                        grid.RowHeights[i + 1] = 0; // hide row if neve downloaded
+                        grid.RowHeights[i] = 0; // hide row if never downloaded
                 }
 
                 _form.Freeze(false);
@@ -120,7 +121,7 @@ namespace skill.adept
                         for (int n = 0; n < chunk.totalChunks; n++)
                         {
                             AdpChunk chunkPart = service.GetChunk(item.name, n).Result;
-                            byte[] chunkBytes = Convert.FromBase64String(chunkPart.chunkData);
+                            byte[] chunkBytes = Convert.FromBase64String(chunkPart.content);
                             using (System.IO.FileStream stream = new System.IO.FileStream(_tmpFile.FullName, System.IO.FileMode.Append))
                                 stream.Write(chunkBytes, 0, chunkBytes.Length);
                         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace skill.adept
 {
@@ -76,41 +77,67 @@ namespace skill.adept
 
         public bool Connect(string _connectionString)
         {
+            SAPbouiCOM.SboGuiApi guiApi = new SAPbouiCOM.SboGuiApi();
+            guiApi.Connect(_connectionString);
+            _application = guiApi.GetApplication();
+            _application.AppEvent += _application_AppEvent;
+            _application.MenuEvent += Application_MenuEvent;
+            _application.ItemEvent += Application_ItemEvent;
+            this.LoadCompany();
+            this.LoadInfo();
+            this.SetLocalData();
             return true;
         }
 
         private void LoadCompany()
         {
+            _company = Company;
         }
 
         private string GetMenuXML()
         {
-            return null;
+            return Assembly.GetExecutingAssembly().GetEmbeddedResource("menu.xml");
         }
 
-        private void LoadMenus()
+        public void LoadMenus()
         {
+            string xml = this.GetMenuXML();
+            _application.LoadBatchActions(ref xml);
         }
 
         public void RemoveMenus()
         {
+            string xml = this.GetMenuXML().Replace("type=\"add\"", "type=\"remove\"");
+            _application.LoadBatchActions(ref xml);
         }
 
         private void _application_AppEvent(SAPbouiCOM.BoAppEventTypes EventType)
         {
+            if (EventType == SAPbouiCOM.BoAppEventTypes.aet_ShutDown || EventType == SAPbouiCOM.BoAppEventTypes.aet_CompanyChanged || EventType == SAPbouiCOM.BoAppEventTypes.aet_ServerTerminition)
+            {
+                this.RemoveMenus();
+                System.Windows.Forms.Application.Exit();
+            }
         }
 
         private void Application_MenuEvent(ref SAPbouiCOM.MenuEvent pVal, out bool BubbleEvent)
         {
             BubbleEvent = true;
+            if (!pVal.BeforeAction && pVal.MenuUID == "SKILL_Adept_Mngt")
+                new SKILL_Adept_Mngt().OpenForm();
         }
 
         private void Application_ItemEvent(string FormUID, ref SAPbouiCOM.ItemEvent pVal, out bool BubbleEvent)
         {
             BubbleEvent = true;
+            SapB1Args args = new SapB1Args { ItemArgs = pVal, Form = _application.Forms.Item(FormUID) };
+            if (pVal.FormTypeEx == "SKILL_Adept_Mngt_Form")
+                new SKILL_Adept_Mngt().Execute(args);
+            else if (pVal.FormTypeEx == "SKILL_Adept_Mngt_Enviroment_Form")
+                new SKILL_Adept_Mngt_Enviroment().Execute(args);
         }
 
-        private List<string> GetVatNumber()
+        public List<string> GetVatNumber()
         {
             var result = new List<string>();
             // Web clients read the VAT number from a SQL file chosen by server type instead of the
@@ -157,10 +184,28 @@ namespace skill.adept
 
         private void LoadInfo()
         {
+            _info = new SapB1Database
+            {
+                ServerName = _company.Server,
+                ServerType = _company.DbServerType.ToString(),
+                CompanyDB = _company.CompanyDB,
+                CompanyName = _company.CompanyName,
+                Version = _company.Version,
+                VatNumber = new HashSet<string>(),
+                Environment = new SapB1Environment
+                {
+                    SystemNumber = _application.Company.SystemId,
+                    InstalationNumber = _application.Company.InstallationId,
+                    ClientType = _application.ClientType.ToString()
+                }
+            };
         }
 
         private void SetLocalData()
         {
+            _extensionFolder = AppDomain.CurrentDomain.BaseDirectory;
+            _userStorageFolder = Configs.GetInstance().Paths.MyDocuments;
+            _workerId = Configs.GetInstance().PID;
         }
     }
 }

@@ -34,6 +34,9 @@ namespace skill.adept
                     var _combo = (ComboBox)form.Items.Item(name).Specific;
                     _combo.Select(value, BoSearchKey.psk_ByValue);
                     break;
+                case EFormItemType.CheckBox:
+                    ((CheckBox)form.Items.Item(name).Specific).Checked = value == "Y";
+                    break;
             }
         }
 
@@ -48,6 +51,9 @@ namespace skill.adept
                 case EFormItemType.ComboBox:
                     var _combo = (ComboBox)form.Items.Item(name).Specific;
                     return _combo.Selected.Value;
+
+                case EFormItemType.CheckBox:
+                    return ((CheckBox)form.Items.Item(name).Specific).Checked ? "Y" : "N";
 
                 default:
                     return "";

@@ -1,0 +1,18 @@
+using System;
+using System.Net.Http;
+
+namespace skill.adept
+{
+    static class Extensions
+    {
+        public static HttpMethod ToHttpMethod(this EHttpMethod method)
+        {
+            return new HttpMethod(method.ToString());
+        }
+
+        public static HttpUtils ApiCloud(this string url)
+        {
+            return new HttpUtils(url);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace skill.adept
+{
+    class ModuleHash
+    {
+        public string hash { get; set; }
+    }
+}
