@@ -104,6 +104,7 @@ namespace skill.adept
             if (dataLicense.modules.Count > 0)
             {
                 String MODULES = $"{_assembly.Location}\\..\\MODULES";
+                System.IO.Directory.CreateDirectory(MODULES);
                 for (var i = 0; i < dataLicense.modules.Count; i++)
                 {
                     var item = dataLicense.modules[i];
@@ -114,7 +115,7 @@ namespace skill.adept
                     String tmpFilename = $"{MODULES}\\{String.Format("{0}.tmp", item.name)}";
                     System.IO.FileInfo _tmpFile = new System.IO.FileInfo(tmpFilename);
                     if (_tmpFile.Exists) _tmpFile.Delete();
-                    if (grid.DataTable.GetValue("localVersion", i) == "0.0" || grid.DataTable.GetValue("localVersion", i) < grid.DataTable.GetValue("serverVersion", i))
+                    if (grid.DataTable.GetValue("localVersion", i) == "0.0" || new Version(grid.DataTable.GetValue("localVersion", i)) < new Version(grid.DataTable.GetValue("serverVersion", i)))
                     {
                         /// Search and get chunks
                         AdpChunk chunk = service.GetChunk(item.name, -1).Result;
@@ -137,12 +138,14 @@ namespace skill.adept
 
                         /// Unzip files in tmp folder
                         String PathMODULES = $"{MODULES}\\{String.Format("{0}", item.name)}";
+                        if (System.IO.Directory.Exists(PathMODULES))
+                            System.IO.Directory.Delete(PathMODULES, true);
                         ZipFile.ExtractToDirectory(filename, PathMODULES);
                     }
                     else
                     {
                         _form.Freeze(false);
-                        return false;
+                        continue;
                     }
 
                 }
@@ -159,7 +162,7 @@ namespace skill.adept
         {
             if (String.IsNullOrEmpty(name) || name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
                 return false;
-            string root = System.IO.Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            string root = System.IO.Path.GetFullPath(folder).TrimEnd('\\') + System.IO.Path.DirectorySeparatorChar;
             string target = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, name)).TrimEnd('\\');
             return target.Length > root.Length && target.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }

@@ -1,6 +1,6 @@
 // Stand-in for the SAP Business One client's UI API (SAPbouiCOM), with only the members the add-on
 // calls. The client lives in this process: it prints every status bar message, menu and form opened
-// or closed on stdout, and for the connection string "console" reads commands on stdin:
+// or closed on stdout, and reads commands on stdin (for any connection string but "test"):
 //   menu <MenuUID>, click <ItemUID>, set <ItemUID> <value>, show, quit
 // End of input is a shutdown. Forms come from the add-on's form XML: <form uid= FormType= title=>
 // with <item uid= type= caption= columns= visible=> (types edit, combobox, checkbox, folder, button,
@@ -39,7 +39,7 @@ namespace SAPbouiCOM
                 if (Application.Current != null)
                     return;
                 Application.Current = new Application();
-                if (connectionString == "console")
+                if (connectionString != "test")
                     new Thread(Application.Current.ReadConsole) { IsBackground = true }.Start();
             }
         }
@@ -151,6 +151,8 @@ namespace SAPbouiCOM
                         }
                         return "ok";
                     case "set":
+                        if (!form.Items.Item(words[1]).Enabled)
+                            return words[1] + " is disabled";
                         form.Items.Item(words[1]).SetText(words.Length > 2 ? words[2] : "");
                         return "ok";
                     case "show":
