@@ -2,7 +2,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -17,8 +16,6 @@ namespace Portal
     {
         private readonly string _data;
         private readonly HttpListener _listener = new HttpListener();
-        // token -> (module name -> version delivered to that token)
-        private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> _delivered = new();
 
         public PortalServer(string dataFolder, string prefix)
         {
@@ -84,7 +81,11 @@ namespace Portal
             string token = auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : "";
             if (token == "")
                 return Reply(ctx, 401, "Unauthorized");
-            var delivered = _delivered.GetOrAdd(token, t => new ConcurrentDictionary<string, string>());
+            // Versions delivered per token, kept in <data>/delivered.json as { token: { module: version } }.
+            string file = Path.Combine(_data, "delivered.json");
+            JObject delivered = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject();
+            if (delivered[token] == null)
+                delivered[token] = new JObject();
             int chunkSize = (int?)manifest["chunkSize"] ?? 512;
 
             if (path == "api/modules")
@@ -98,7 +99,7 @@ namespace Portal
                     item["chunks"] = (Zip(name).Length + chunkSize - 1) / chunkSize;
                     item["start"] = 0;
                     item["serverVersion"] = m["version"];
-                    item["localVersion"] = delivered.TryGetValue(name, out string v) ? v : "0.0";
+                    item["localVersion"] = (string)delivered[token][name] ?? "0.0";
                     return item;
                 });
                 return Json(ctx, new { environment = manifest["environment"], licenses = new object[0], modules = list });
@@ -115,7 +116,10 @@ namespace Portal
                     int start = n * chunkSize;
                     string content = Convert.ToBase64String(zip, start, Math.Min(chunkSize, zip.Length - start));
                     if (n == total - 1)
-                        delivered[parts[3]] = (string)module["version"];
+                    {
+                        delivered[token][parts[3]] = module["version"];
+                        File.WriteAllText(file, delivered.ToString());
+                    }
                     return Json(ctx, new { bundle = parts[3], chunk = n, totalChunks = total, content });
                 }
             }
