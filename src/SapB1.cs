@@ -116,7 +116,7 @@ namespace skill.adept
             if (EventType == SAPbouiCOM.BoAppEventTypes.aet_ShutDown || EventType == SAPbouiCOM.BoAppEventTypes.aet_CompanyChanged || EventType == SAPbouiCOM.BoAppEventTypes.aet_ServerTerminition)
             {
                 this.RemoveMenus();
-                System.Windows.Forms.Application.Exit();
+                System.Environment.Exit(0);
             }
         }
 

@@ -1,0 +1,37 @@
+using System.IO;
+using Xunit;
+
+namespace skill.adept.Tests
+{
+    public class StartupTests
+    {
+        [Fact]
+        public void FirstRunAsksForTheEnvironmentAndSavingItSkipsTheQuestionNextTime()
+        {
+            File.Delete(Client.Locals);
+            Client.CloseForms();
+            Client.Shown();
+
+            new Main().Run();
+            string shown = Client.Shown();
+            Assert.Contains("Adept Tax Numbers Complete.", shown);
+            Assert.Contains("Chose your Adept enviroment", shown);
+            Assert.Contains("Adept Completed.", shown);
+            Assert.Equal("SKILL_Adept_Mngt_Enviroment_Form", Client.App.Forms.ActiveForm.UniqueID);
+            Assert.Contains("501234567", SapB1.GetInstance().Info.VatNumber);
+
+            Assert.Equal("ok", Client.App.Execute("click Item_2"));
+            Assert.False(File.Exists(Client.Locals));
+            Client.App.Execute("set Item_1 stage");
+            Client.App.Execute("click Item_2");
+            Assert.Contains("\"type\":\"stage\"", File.ReadAllText(Client.Locals));
+            Assert.Equal(0, Client.App.Forms.Count);
+            Client.Shown();
+
+            new Main().Run();
+            shown = Client.Shown();
+            Assert.DoesNotContain("Chose your Adept enviroment", shown);
+            Assert.Contains("Adept Completed.", shown);
+        }
+    }
+}
