@@ -1,4 +1,5 @@
 using System.IO;
+using skill.adept.modules.financials.sales;
 using Xunit;
 
 namespace skill.adept.Tests
@@ -19,6 +20,7 @@ namespace skill.adept.Tests
             Assert.Contains("Adept Completed.", shown);
             Assert.Equal("SKILL_Adept_Mngt_Enviroment_Form", Client.App.Forms.ActiveForm.UniqueID);
             Assert.Contains("501234567", SapB1.GetInstance().Info.VatNumber);
+            Assert.True(SalesModule.GetInstance().Locked);
 
             Assert.Equal("ok", Client.App.Execute("click Item_2"));
             Assert.False(File.Exists(Client.Locals));
@@ -32,6 +34,24 @@ namespace skill.adept.Tests
             shown = Client.Shown();
             Assert.DoesNotContain("Chose your Adept enviroment", shown);
             Assert.Contains("Adept Completed.", shown);
+        }
+    
+        [Fact]
+        public void LaterRunsOpenTheManagementFormOnlyWhenAModuleDiffersFromThePortal()
+        {
+            File.WriteAllText(Client.Locals, "{\"type\":\"dev\"}");
+            if (Directory.Exists(Client.Modules))
+                Directory.Delete(Client.Modules, true);
+            Client.CopyFolder(Path.Combine(Client.Data, "modules"), Client.Modules);
+            Client.CloseForms();
+
+            new Main().Run();
+            Assert.Equal(0, Client.App.Forms.Count);
+
+            File.AppendAllText(Path.Combine(Client.Modules, "skill.adept.reports", "skill.adept.reports.json"), " ");
+            new Main().Run();
+            Assert.Equal("SKILL_Adept_Mngt_Form", Client.App.Forms.ActiveForm.UniqueID);
+            Assert.Contains("Adept Completed.", Client.Shown());
         }
     }
 }
