@@ -6,5 +6,8 @@ namespace skill.adept
     {
         public Boolean production { get; set; }
         public String type { get; set; }
+        public int Id { get; set; }
+        public int Code { get; set; }
+        public byte[] Value { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace skill.adept
         public string type { get; }
         public string expiration { get; set; }
         public Boolean evaluation { get; set; }
+        public string Description { get; set; }
     }
 }

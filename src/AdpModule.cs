@@ -28,5 +28,25 @@ namespace skill.adept
         public int start { get; set; }
 
         public int chunks { get; set; }
+
+        public string localVersion { get; set; }
+
+        public string serverVersion { get; set; }
+
+        public string Type { get; set; }
+
+        public string Branch { get; set; }
+
+        public string Flagged { get; set; }
+
+        /// <summary>
+        /// Folder the module's files were installed in.
+        /// </summary>
+        public string Path { get; set; }
+
+        /// <summary>
+        /// Chunks received so far (the Chunk table's lastchunk), for resuming a download.
+        /// </summary>
+        public int LastChunk { get; set; }
     }
 }

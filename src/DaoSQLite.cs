@@ -54,6 +54,7 @@ namespace skill.adept
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void Start()
 		{
+			Directory.CreateDirectory(ConfigFacade.GetInstance().DataPath);
 			_connectionString = "Data Source=" + ConfigFacade.GetInstance().DataPath + "/adept.sql3;Version=3;PRAGMA foreign_keys = false;";
 			List<string> dbScript = GetDbScript();
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -96,7 +97,7 @@ namespace skill.adept
 				DbConnection dbConnection = new DbConnection(_connectionString);
 				dbConnection.Command.CommandText = "INSERT OR REPLACE INTO License (\"name\",\"type\",\"desc\") VALUES (@NAME,@TYPE,@DESC)";
 				SQLiteCommand command = dbConnection.Command;
-				object[] values = new object[2] { item.Name, item.Description };
+				object[] values = new object[3] { item.module, item.type, item.Description };
 				command.BindValues(new string[3] { "NAME", "TYPE", "DESC" }, values);
 				dbConnection.ExecuteNonQuery();
 				dbConnection.CloseConnection();
@@ -114,7 +115,7 @@ namespace skill.adept
 			{
 				AdpLicense adpLicense = new AdpLicense
 				{
-					Name = reader["name"].ToString()
+					module = reader["name"].ToString()
 				};
 				adpLicense.Description = reader["desc"].ToString();
 				list.Add(adpLicense);
@@ -162,7 +163,7 @@ namespace skill.adept
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
 			dbConnection.Command.CommandText = "INSERT OR REPLACE INTO Module (\"name\",\"path\",\"version\",\"branch\",\"chunks\",\"flagged\",\"type\") VALUES (@NAME,@PATH,@VERSION,@BRANCH,@CHUNKS,@FLAGGED,@TYPE)";
-			dbConnection.Command.BindValues(new string[7] { "NAME", "PATH", "VERSION", "BRANCH", "CHUNKS", "FLAGGED", "TYPE" }, data.Name, data.Path, data.Version, data.Branch, data.Chunks, data.Flagged, data.Type);
+			dbConnection.Command.BindValues(new string[7] { "NAME", "PATH", "VERSION", "BRANCH", "CHUNKS", "FLAGGED", "TYPE" }, data.name, data.Path, data.version, data.Branch, data.chunks, data.Flagged, data.Type);
 			dbConnection.ExecuteNonQuery();
 			dbConnection.CloseConnection();
 		}
@@ -172,7 +173,7 @@ namespace skill.adept
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
 			dbConnection.Command.CommandText = "DELETE FROM Module WHERE name = @NAME AND path = @PATH";
-			dbConnection.Command.BindValues(new string[2] { "NAME", "PATH" }, data.Name, data.Path);
+			dbConnection.Command.BindValues(new string[2] { "NAME", "PATH" }, data.name, data.Path);
 			dbConnection.ExecuteNonQuery();
 			dbConnection.CloseConnection();
 		}
@@ -188,12 +189,12 @@ namespace skill.adept
 			{
 				AdpModule adpModule = new AdpModule
 				{
-					Name = reader["name"].ToString(),
+					name = reader["name"].ToString(),
 					Path = reader["path"].ToString(),
-					Version = reader["version"].ToString(),
+					version = reader["version"].ToString(),
 					Branch = reader["branch"].ToString()
 				};
-				adpModule.Chunks = int.Parse(reader["chunks"].ToString());
+				adpModule.chunks = int.Parse(reader["chunks"].ToString());
 				string _Flagged = reader["flagged"].ToString();
 				if (!string.IsNullOrEmpty(_Flagged))
 				{
@@ -213,9 +214,32 @@ namespace skill.adept
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
 			dbConnection.Command.CommandText = "INSERT OR REPLACE INTO Chunk (\"bundle\",\"chunkNumber\",\"lastchunk\",\"type\") VALUES (@BUNDLE,@CHUNK_NUMBER,@LAST_CHUNK,@TYPE)";
-			dbConnection.Command.BindValues(new string[4] { "BUNDLE", "CHUNK_NUMBER", "LAST_CHUNK", "TYPE" }, data.Bundle, data.ChunkNumber, data.LastChunk, data.Type);
+			dbConnection.Command.BindValues(new string[4] { "BUNDLE", "CHUNK_NUMBER", "LAST_CHUNK", "TYPE" }, data.bundle, data.totalChunks, data.chunk, data.Type);
 			dbConnection.ExecuteNonQuery();
 			dbConnection.CloseConnection();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public List<AdpModule> GetChunks()
+		{
+			DbConnection dbConnection = new DbConnection(_connectionString);
+			dbConnection.Command.CommandText = "SELECT * FROM Chunk";
+			SQLiteDataReader reader = dbConnection.GetReader();
+			List<AdpModule> list = new List<AdpModule>();
+			while (reader.Read())
+			{
+				list.Add(new AdpModule
+				{
+					name = reader["bundle"].ToString(),
+					chunks = Convert.ToInt32(reader["chunkNumber"]),
+					LastChunk = Convert.ToInt32(reader["lastchunk"]),
+					Type = reader["type"].ToString()
+				});
+			}
+			reader.Close();
+			reader.Dispose();
+			dbConnection.CloseConnection();
+			return list;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -265,7 +289,7 @@ namespace skill.adept
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
 			dbConnection.Command.CommandText = "INSERT OR REPLACE INTO Proxy (\"automaticProxy\",\"automaticProxyAddress\",\"manualProxy\",\"manualProxyAddress\",\"manualProxyPort\",\"credentialsEnable\",\"credentialsEncodeFto\") VALUES (@AP,@APA,@MP,@MPA,@MPO,@CE,@PL)";
-			dbConnection.Command.BindValues(new string[7] { "AP", "APA", "MP", "MPA", "MPO", "CE", "PL" }, data.AutomaticProxy, data.AutomaticProxyAddress, data.ManualProxy, data.ManualProxyAddress, data.ManualProxyPort, data.CredentialsEnable, data.CredentialsEncodeFto);
+			dbConnection.Command.BindValues(new string[7] { "AP", "APA", "MP", "MPA", "MPO", "CE", "PL" }, data.AutomaticProxy, data.AutomaticProxyAddress, data.ManualProxy, data.Server, data.Port, data.CredentialsEnable, data.CredentialsEncodeFto);
 			dbConnection.ExecuteNonQuery();
 			dbConnection.CloseConnection();
 		}
@@ -284,8 +308,8 @@ namespace skill.adept
 					AutomaticProxy = int.Parse(reader["automaticProxy"].ToString()),
 					AutomaticProxyAddress = reader["automaticProxyAddress"].ToString(),
 					ManualProxy = int.Parse(reader["manualProxy"].ToString()),
-					ManualProxyAddress = reader["manualProxyAddress"].ToString(),
-					ManualProxyPort = int.Parse(reader["manualProxyPort"].ToString()),
+					Server = reader["manualProxyAddress"].ToString(),
+					Port = reader["manualProxyPort"].ToString(),
 					CredentialsEnable = int.Parse(reader["credentialsEnable"].ToString()),
 					CredentialsEncodeFto = reader["credentialsEncodeFto"].ToString()
 				};

@@ -6,5 +6,8 @@ namespace skill.adept
         public string name { get; set; }
         public string localVersion { get; set; }
         public string serverVersion { get; set; }
+        public string branch { get; set; }
+        public string flagged { get; set; }
+        public string type { get; set; }
     }
 }

@@ -8,6 +8,8 @@ namespace skill.adept
     /// </summary>
     class DtoModuleCollection : List<DtoModule>
     {
+        public List<DtoModule> modules { get; set; }
+
         public DtoModuleCollection() {
         }
     }

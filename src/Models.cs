@@ -9,6 +9,8 @@ namespace skill.adept
         public string bundle { get; set; }
         public int chunk { get; set; }
         public string content { get; set; }
+        public int totalChunks { get; set; }
+        public string Type { get; set; }
     }
     
     class AdpProxy
@@ -18,6 +20,11 @@ namespace skill.adept
         public string Port { get; set; }
         public string User { get; set; }
         public string Password { get; set; }
+        public int AutomaticProxy { get; set; }
+        public string AutomaticProxyAddress { get; set; }
+        public int ManualProxy { get; set; }
+        public int CredentialsEnable { get; set; }
+        public string CredentialsEncodeFto { get; set; }
         /// <summary>
         /// Always reports true, whatever the fields hold.
         /// </summary>

@@ -45,8 +45,8 @@ namespace skill.adept
 						if (_versions.modules.Count((DtoModule x) => true) == 0)
 						{
 							DtoModule dtoModule = new DtoModule();
-							dtoModule.name = item.Name;
-							dtoModule.version = item.Version;
+							dtoModule.name = item.name;
+							dtoModule.localVersion = item.version;
 							dtoModule.branch = item.Branch;
 							dtoModule.flagged = item.Flagged;
 							dtoModule.type = item.Type;
@@ -54,16 +54,16 @@ namespace skill.adept
 							_versions.modules.Add(item2);
 						}
 						DtoModule chunk;
-						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.Name) != null)
+						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.name) != null)
 						{
-							IEnumerable<DtoModule> source = _versions.modules.Where((DtoModule x) => x.name == item.Name && x.type == item.Type);
+							IEnumerable<DtoModule> source = _versions.modules.Where((DtoModule x) => x.name == item.name && x.type == item.Type);
 							if (source.Count((DtoModule x) => true) != 0)
 							{
 								return;
 							}
 							DtoModule dtoModule2 = new DtoModule();
-							dtoModule2.name = item.Name;
-							dtoModule2.version = item.Version;
+							dtoModule2.name = item.name;
+							dtoModule2.localVersion = item.version;
 							dtoModule2.branch = item.Branch;
 							dtoModule2.flagged = item.Flagged;
 							dtoModule2.type = item.Type;
@@ -117,7 +117,7 @@ namespace skill.adept
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void GetChunks()
 		{
-			_chunks = DaoSQLite.GetInstance().GetModules();
+			_chunks = DaoSQLite.GetInstance().GetChunks();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -142,13 +142,13 @@ namespace skill.adept
 					{
 						DaoSQLite.GetInstance().SaveModule(item);
 					});
-					_chunks.ForEach(delegate(AdpModule item)
+					_database.ForEach(delegate(AdpModule item)
 					{
 						DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 						{
-							Bundle = item.Name,
-							ChunkNumber = item.Chunks,
-							LastChunk = 0,
+							bundle = item.name,
+							totalChunks = item.chunks,
+							chunk = 0,
 							Type = item.Type
 						});
 					});
@@ -180,15 +180,15 @@ namespace skill.adept
 			{
 				_api.ForEach(delegate(AdpModule item)
 				{
-					AdpModule adpModule = _database.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type);
+					AdpModule adpModule = _database.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
 					if (!(item.Type == "Dev"))
 					{
-						if (adpModule == null || item.Version != adpModule.Version)
+						if (adpModule == null || item.version != adpModule.version)
 						{
 							list.Add(item);
 						}
 					}
-					else if (_chunks.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type) == null)
+					else if (_chunks.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type) == null)
 					{
 						list.Add(item);
 					}
@@ -212,8 +212,8 @@ namespace skill.adept
 			list.ForEach(delegate(AdpModule item)
 			{
 				Thread.Sleep(1);
-				AdpModule adpModule3 = _chunks.FirstOrDefault((AdpModule x) => x.Name == item.Name && x.Type == item.Type);
-				if (adpModule3 != null && adpModule3.LastChunk == item.Chunks)
+				AdpModule adpModule3 = _chunks.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
+				if (adpModule3 != null && adpModule3.LastChunk == item.chunks)
 				{
 					return;
 				}
@@ -222,7 +222,7 @@ namespace skill.adept
 				ModuleBase moduleBase = operatorFacade.Do(item);
 				if (moduleBase != null)
 				{
-					MessageBox.Show("Error to download " + item.Name + " | error: " + moduleBase.cause, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					MessageBox.Show("Error to download " + item.name + " | error: " + moduleBase.cause, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					Environment.Exit(0);
 				}
 			});
@@ -242,9 +242,9 @@ namespace skill.adept
 				{
 					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 					{
-						Bundle = item.Name,
-						ChunkNumber = item.Chunks,
-						LastChunk = item.Chunks,
+						bundle = item.name,
+						totalChunks = item.chunks,
+						chunk = item.chunks,
 						Type = item.Type
 					});
 				});
@@ -266,12 +266,12 @@ namespace skill.adept
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to include new modules", TraceEventType.Information);
 			List<IGrouping<string, AdpModule>> list = (from item in _api
-				group item by item.Name).ToList();
+				group item by item.name).ToList();
 			list.ForEach(delegate(IGrouping<string, AdpModule> group)
 			{
 				if (group.Count() > 1)
 				{
-					string[] files = Directory.GetFiles(group.Last().Path, group.Last().Name + ".*");
+					string[] files = Directory.GetFiles(group.Last().Path, group.Last().name + ".*");
 					foreach (string path in files)
 					{
 						File.Delete(path);
@@ -280,27 +280,27 @@ namespace skill.adept
 			});
 			List<string> moduleListFromFolder = OperatorFacade.GetInstance().GetModuleListFromFolder();
 			(from item in _api
-				where !moduleListFromFolder.Contains(item.Name + ".dll")
+				where !moduleListFromFolder.Contains(item.name + ".dll")
 				select item).ToList().ForEach(delegate(AdpModule item)
 			{
-				NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: include the module " + item.Name, TraceEventType.Information);
-				File.Delete(item.Path + "/" + item.Name + ".dll");
+				NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: include the module " + item.name, TraceEventType.Information);
+				File.Delete(item.Path + "/" + item.name + ".dll");
 				if (item.Type == "Dev")
 				{
-					File.Delete(item.Path + "/" + item.Name + ".js");
+					File.Delete(item.Path + "/" + item.name + ".js");
 				}
 			});
 			GetVersions();
 			List<AdpModule> list2 = (from item in _database
-				where !moduleListFromFolder.Contains(item.Name + ".dll")
+				where !moduleListFromFolder.Contains(item.name + ".dll")
 				where item.Type == "Lib"
-				where !_api.Any((AdpModule x) => x.Name == item.Name && x.Type == item.Type)
+				where !_api.Any((AdpModule x) => x.name == item.name && x.Type == item.Type)
 				select item).ToList();
 			list2.ForEach(delegate(AdpModule item)
 			{
-				File.Delete(item.Path + "/" + item.Name + ".dll");
+				File.Delete(item.Path + "/" + item.name + ".dll");
 			});
-			List<AdpModule> list3 = _database.Where((AdpModule item) => moduleListFromFolder.Contains(item.Name + ".dll") && item.Type == "Lib" && !_api.Any((AdpModule x) => x.Name == item.Name && x.Type == item.Type)).ToList();
+			List<AdpModule> list3 = _database.Where((AdpModule item) => moduleListFromFolder.Contains(item.name + ".dll") && item.Type == "Lib" && !_api.Any((AdpModule x) => x.name == item.name && x.Type == item.Type)).ToList();
 			list3.ForEach(delegate(AdpModule item)
 			{
 				DaoSQLite.GetInstance().DeleteModule(item);
@@ -311,7 +311,7 @@ namespace skill.adept
 		public void ExportFiles()
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extract files [1/2]" + ConfigFacade.GetInstance().DataPath, TraceEventType.Information);
-			string[] files = Directory.GetFiles(ConfigFacade.GetInstance().DataPath + "/", "*.*");
+			string[] files = Directory.GetFiles(ConfigFacade.GetInstance().DataPath + "/", "*.zip");
 			foreach (string path in files)
 			{
 				try
@@ -324,12 +324,13 @@ namespace skill.adept
 					{
 						continue;
 					}
+					AdpModule item = null;
 					if (zipArchiveEntry2 != null)
 					{
 						using StreamReader streamReader = new StreamReader(zipArchiveEntry2.Open());
 						string value = streamReader.ReadToEnd();
-						AdpModule item = JsonConvert.DeserializeObject<AdpModule>(value);
-						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to SaveModule" + item.Name, TraceEventType.Information);
+						item = JsonConvert.DeserializeObject<AdpModule>(value);
+						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to SaveModule" + item.name, TraceEventType.Information);
 						DaoSQLite.GetInstance().SaveModule(item);
 					}
 					string name;
@@ -342,7 +343,7 @@ namespace skill.adept
 						string name2;
 						if (!zipArchiveEntry.Name.Contains(".ejs"))
 						{
-							name2 = zipArchiveEntry.Name.Replace(".dll", "");
+							name2 = zipArchiveEntry.Name;
 						}
 						else
 						{
@@ -357,7 +358,7 @@ namespace skill.adept
 						text = ConfigFacade.GetInstance().LibPath + "/" + name;
 					}
 					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + text, TraceEventType.Information);
-					zipArchiveEntry.ExtractToFile(text);
+					zipArchiveEntry.ExtractToFile(text, overwrite: true);
 					if (zipArchiveEntry.Name.Contains("ejs"))
 					{
 						string text2 = text.Replace(".ejs", ".js");
@@ -372,19 +373,19 @@ namespace skill.adept
 					}
 					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 					{
-						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
-						ChunkNumber = 0,
-						LastChunk = int.Parse(Regex.Match(new FileInfo(path).ToString(), "(\\d+)(?!.*\\d)").ToString()),
-						Type = "Dev"
+						bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						totalChunks = 0,
+						chunk = 0,
+						Type = item?.Type ?? "Dev"
 					});
 				}
 				catch (InvalidDataException ex)
 				{
 					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 					{
-						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
-						ChunkNumber = 1,
-						LastChunk = 0,
+						bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						totalChunks = 1,
+						chunk = 0,
 						Type = "Dev"
 					});
 					MessageBox.Show(ex.Message);
@@ -394,9 +395,9 @@ namespace skill.adept
 				{
 					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 					{
-						Bundle = new FileInfo(path).Name.Replace(".zip", ""),
-						ChunkNumber = 1,
-						LastChunk = 0,
+						bundle = new FileInfo(path).Name.Replace(".zip", ""),
+						totalChunks = 1,
+						chunk = 0,
 						Type = "Dev"
 					});
 					MessageBox.Show(ex2.Message);

@@ -4,6 +4,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Newtonsoft.Json;
+using Org.BouncyCastle.Crypto.Parameters;
 using skill.adept.bridge;
 namespace skill.adept
 {
@@ -93,11 +94,11 @@ namespace skill.adept
 				}
 			}
 			NetworkCredential credentials = (empty != string.Empty) ? new NetworkCredential(fto.Login, empty) : null;
-			if ((ProxyService.GetInstance().DbProxy.CredentialsEnable == 1 && ProxyService.GetInstance().DbProxy.ManualProxy == 1) || ProxyService.GetInstance().DbProxy.AutomaticProxy == 1)
+			if (ProxyService.GetInstance().DbProxy.ManualProxy == 1 || ProxyService.GetInstance().DbProxy.AutomaticProxy == 1)
 			{
 				if (ProxyService.GetInstance().DbProxy.ManualProxy == 1)
 				{
-					return new WebProxy(ProxyService.GetInstance().DbProxy.ManualProxyAddress, ProxyService.GetInstance().DbProxy.ManualProxyPort)
+					return new WebProxy(ProxyService.GetInstance().DbProxy.Server, int.Parse(ProxyService.GetInstance().DbProxy.Port))
 					{
 						Credentials = credentials
 					};

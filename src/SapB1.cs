@@ -115,8 +115,14 @@ namespace skill.adept
         {
             if (EventType == SAPbouiCOM.BoAppEventTypes.aet_ShutDown || EventType == SAPbouiCOM.BoAppEventTypes.aet_CompanyChanged || EventType == SAPbouiCOM.BoAppEventTypes.aet_ServerTerminition)
             {
-                this.RemoveMenus();
-                System.Environment.Exit(0);
+                try
+                {
+                    this.RemoveMenus();
+                }
+                finally
+                {
+                    System.Environment.Exit(0);
+                }
             }
         }
 

@@ -62,17 +62,24 @@ namespace skill.adept.Tests
                 Directory.Delete(Client.Modules, true);
             File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"modules\": [", "\"modules\": [ {\"name\": \"../escape\", \"version\": \"1.0\"},"));
 
-            string shown = Client.RunAddOn("menu SKILL_Adept_Mngt", "click Item_2", "");
-            Assert.Equal(2, shown.Split('\n').Count(l => l.Contains("Adept Completed.")));
-            Assert.True(File.Exists(Path.Combine(Client.Modules, "skill.adept.sales", "skill.adept.sales.dll")));
-            Assert.True(File.Exists(Path.Combine(Client.Modules, "skill.adept.reports", "skill.adept.reports.json")));
-            Assert.Empty(Directory.GetFiles(Client.Modules, "*.zip"));
-            Assert.False(Directory.Exists(Path.Combine(Client.Bin, "escape")));
+            try
+            {
+                string shown = Client.RunAddOn("menu SKILL_Adept_Mngt", "click Item_2", "");
+                Assert.Equal(2, shown.Split('\n').Count(l => l.Contains("Adept Completed.")));
+                Assert.True(File.Exists(Path.Combine(Client.Modules, "skill.adept.sales", "skill.adept.sales.dll")));
+                Assert.True(File.Exists(Path.Combine(Client.Modules, "skill.adept.reports", "skill.adept.reports.json")));
+                Assert.Empty(Directory.GetFiles(Client.Modules, "*.zip"));
+                Assert.False(Directory.Exists(Path.Combine(Client.Bin, "escape")));
 
-            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"2.0\"", "\"2.1\""));
-            File.AppendAllText(Path.Combine(Client.Data, "modules", "skill.adept.reports", "skill.adept.reports.dll"), "2.1");
-            Client.RunAddOn("menu SKILL_Adept_Mngt", "click Item_2", "");
-            Assert.EndsWith("2.1", File.ReadAllText(Path.Combine(Client.Modules, "skill.adept.reports", "skill.adept.reports.dll")));
+                File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"2.0\"", "\"2.1\""));
+                File.AppendAllText(Path.Combine(Client.Data, "modules", "skill.adept.reports", "skill.adept.reports.dll"), "2.1");
+                Client.RunAddOn("menu SKILL_Adept_Mngt", "click Item_2", "");
+                Assert.EndsWith("2.1", File.ReadAllText(Path.Combine(Client.Modules, "skill.adept.reports", "skill.adept.reports.dll")));
+            }
+            finally
+            {
+                Client.CopyFolder(Path.Combine(Client.Bin, "portal-data"), Client.Data);
+            }
         }
 
         [Fact]

@@ -8,6 +8,11 @@ namespace skill.adept.Tests
 {
     public class PartsTests
     {
+        public PartsTests()
+        {
+            Client.Shown();
+        }
+
         [Fact]
         public void LicenceUnlocksOnlyForItsModuleAndVatNumberWithTheLockFile()
         {
