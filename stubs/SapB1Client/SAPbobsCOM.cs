@@ -54,7 +54,6 @@ namespace SAPbobsCOM
         private readonly SQLiteConnection _connection;
 
         public Fields Fields { get; private set; } = new Fields(new Dictionary<string, object>());
-        public int RecordCount { get; private set; }
 
         internal Recordset(SQLiteConnection connection)
         {
@@ -65,14 +64,12 @@ namespace SAPbobsCOM
         public void DoQuery(string query)
         {
             var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            this.RecordCount = 0;
             lock (_connection)
                 using (var command = new SQLiteCommand(query, _connection))
                 using (var reader = command.ExecuteReader())
-                    while (reader.Read())
-                        if (this.RecordCount++ == 0)
-                            for (int i = 0; i < reader.FieldCount; i++)
-                                row[reader.GetName(i)] = reader.GetValue(i);
+                    if (reader.Read())
+                        for (int i = 0; i < reader.FieldCount; i++)
+                            row[reader.GetName(i)] = reader.GetValue(i);
             this.Fields = new Fields(row);
         }
     }

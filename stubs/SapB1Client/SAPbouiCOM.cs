@@ -170,9 +170,6 @@ namespace SAPbouiCOM
 
     public class Company
     {
-        public string Name { get { return GetDICompany().CompanyName; } }
-        public string DatabaseName { get { return GetDICompany().CompanyDB; } }
-        public string ServerName { get { return GetDICompany().Server; } }
         public string InstallationId { get { return GetDICompany().InstallationId; } }
         public string SystemId { get { return GetDICompany().SystemId; } }
 
@@ -239,7 +236,6 @@ namespace SAPbouiCOM
     public class FormCreationParams
     {
         public string XmlData { get; set; }
-        public string UniqueID { get; set; }
     }
 
     public class Forms
@@ -261,7 +257,7 @@ namespace SAPbouiCOM
 
         public Form AddEx(FormCreationParams parameters)
         {
-            var form = new Form(XElement.Parse(parameters.XmlData), this, parameters.UniqueID);
+            var form = new Form(XElement.Parse(parameters.XmlData), this);
             lock (_forms)
             {
                 if (_forms.Any(f => f.UniqueID == form.UniqueID))
@@ -288,13 +284,12 @@ namespace SAPbouiCOM
         public string TypeEx { get; }
         public string Title { get; }
         public Items Items { get; } = new Items();
-        public bool Visible { get; set; } = true;
 
-        internal Form(XElement xml, Forms owner, string uniqueId)
+        internal Form(XElement xml, Forms owner)
         {
             _owner = owner;
             this.TypeEx = (string)xml.Attribute("FormType");
-            this.UniqueID = uniqueId ?? (string)xml.Attribute("uid") ?? this.TypeEx;
+            this.UniqueID = (string)xml.Attribute("uid") ?? this.TypeEx;
             this.Title = (string)xml.Attribute("title");
             foreach (var item in xml.Descendants("item"))
                 this.Items.Add(new Item(item, this));
