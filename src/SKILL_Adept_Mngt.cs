@@ -256,7 +256,7 @@ namespace skill.adept
                     SapB1Helpers.SetValue(_form, "Item_27", EFormItemType.EditText, _port.Value);
                     SapB1Helpers.SetValue(_form, "Item_28", EFormItemType.EditText, _username.Value);
                     SapB1Helpers.SetValue(_form, "Item_29", EFormItemType.EditText, _password.Value);
-                    SapB1Helpers.SetValue(_form, "Item_30", EFormItemType.ComboBox, _type.Selected.Value);
+                    SapB1Helpers.SetValue(_form, "Item_30", EFormItemType.ComboBox, _type.Value);
 
                     SapB1Helpers.ActiveSapApp.StatusBar.SetText("Proxy saved", BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Warning);
 

@@ -50,7 +50,7 @@ namespace skill.adept
 
                 case EFormItemType.ComboBox:
                     var _combo = (ComboBox)form.Items.Item(name).Specific;
-                    return _combo.Selected.Value;
+                    return _combo.Value;
 
                 case EFormItemType.CheckBox:
                     return ((CheckBox)form.Items.Item(name).Specific).Checked ? "Y" : "N";

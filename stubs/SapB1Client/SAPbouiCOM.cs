@@ -427,11 +427,11 @@ namespace SAPbouiCOM
 
     public class ComboBox
     {
-        private static readonly ValidValue None = new ValidValue("", "");
         private readonly List<ValidValue> _values;
 
-        public ValidValue Selected { get; private set; } = None;
-        public string Value { get { return this.Selected.Value; } }
+        /// <summary>Null while nothing is selected, as in the client.</summary>
+        public ValidValue Selected { get; private set; }
+        public string Value { get { return this.Selected?.Value ?? ""; } }
 
         internal ComboBox(IEnumerable<ValidValue> values)
         {
@@ -442,9 +442,9 @@ namespace SAPbouiCOM
         public void Select(object index, BoSearchKey searchKey = BoSearchKey.psk_Index)
         {
             if (searchKey == BoSearchKey.psk_Index)
-                this.Selected = _values.ElementAtOrDefault(Convert.ToInt32(index)) ?? None;
+                this.Selected = _values.ElementAtOrDefault(Convert.ToInt32(index));
             else
-                this.Selected = _values.FirstOrDefault(v => (searchKey == BoSearchKey.psk_ByValue ? v.Value : v.Description) == (string)index) ?? None;
+                this.Selected = _values.FirstOrDefault(v => (searchKey == BoSearchKey.psk_ByValue ? v.Value : v.Description) == (string)index);
         }
     }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace skill.adept.Tests
@@ -35,6 +36,12 @@ namespace skill.adept.Tests
         [Fact]
         public void ProxyTabEnablesItsFieldsWithTheCheckBoxAndSavesOnlyWhatIsComplete()
         {
+            Open();
+            Client.App.Execute("click Item_5");
+            Client.Shown();
+            Assert.True(Task.Run(() => Client.App.Execute("click Item_12")).Wait(30000), "saving without a proxy type never ends");
+            Assert.Contains("[form] closed SKILL_Adept_Mngt_Form", Client.Shown());
+
             Open();
             Client.App.Execute("click Item_5");
             Assert.Equal("Item_26 is disabled", Client.App.Execute("set Item_26 proxy.local"));
