@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 
 namespace skill.adept
@@ -10,9 +11,9 @@ namespace skill.adept
             return new HttpMethod(method.ToString());
         }
 
-        public static HttpUtils ApiCloud(this string url)
+        public static HttpUtils ApiCloud(this string url, WebProxy proxy = null)
         {
-            return new HttpUtils(url);
+            return new HttpUtils(url, proxy);
         }
     }
 }

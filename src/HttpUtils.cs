@@ -13,10 +13,17 @@ namespace skill.adept
         private string _host;
         private string _url;
         private Dictionary<string, string> _headers;
+        private WebProxy _proxy;
 
         public HttpUtils(string url)
         {
             this._url = url;
+        }
+
+        public HttpUtils(string url, WebProxy proxy)
+        {
+            this._url = url;
+            this._proxy = proxy;
         }
 
         public HttpUtils(string host, string url)
@@ -33,8 +40,8 @@ namespace skill.adept
         }
 
         /// <summary>
-        /// Builds a new handler for every request, with gzip decompression and the system proxy
-        /// turned on.
+        /// Builds a new handler for every request, with gzip decompression and the proxy turned on:
+        /// the given one, else the system proxy.
         /// </summary>
         private HttpClientHandler GetHandler()
         {
@@ -43,6 +50,7 @@ namespace skill.adept
             clientHandler.AutomaticDecompression = DecompressionMethods.GZip;
 
             clientHandler.UseProxy = true;
+            clientHandler.Proxy = this._proxy;
 
             return clientHandler;
         }

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace skill.adept.Tests
@@ -85,12 +88,39 @@ namespace skill.adept.Tests
         }
 
         [Fact]
-        public void ConnectionCheckRefusesMissingOrUnauthenticatedProxiesAndProbesThePortal()
+        public void ConnectionCheckRefusesMissingOrUnauthenticatedProxiesAndProbesThePortalThroughTheGivenOne()
         {
             HttpCheckConnection check = HttpCheckConnection.GetInstance();
             Assert.StartsWith("Não foi possível se conectar com a internet", Assert.ThrowsAny<Exception>(() => check.Execute(null)).Message);
             Assert.StartsWith("Não foi possível se conectar através do proxy", Assert.ThrowsAny<Exception>(() => check.Execute(new WebProxy("127.0.0.1", 3128))).Message);
             Assert.True(check.Execute(new WebProxy { UseDefaultCredentials = true }));
+
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task<string> asked = Task.Run(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                {
+                    string line = new StreamReader(client.GetStream()).ReadLine();
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    client.GetStream().Write(answer, 0, answer.Length);
+                    return line;
+                }
+            });
+            // Loopback addresses never go through a proxy: a fresh domain probes a portal by name.
+            AppDomain domain = AppDomain.CreateDomain("check", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("proxy", ((IPEndPoint)proxy.LocalEndpoint).Port);
+            domain.DoCallBack(() => skill.adept.bridge.ConfigFacade.GetInstance().PortalUrl = "http://{0}.portal.test/");
+            domain.DoCallBack(CheckThroughProxy);
+            Assert.True(asked.Wait(10000), "the probe did not go through the proxy");
+            Assert.Equal("GET http://app.portal.test/ HTTP/1.1", asked.Result);
+            proxy.Stop();
+            AppDomain.Unload(domain);
+        }
+
+        static void CheckThroughProxy()
+        {
+            HttpCheckConnection.GetInstance().Execute(new WebProxy("127.0.0.1", (int)AppDomain.CurrentDomain.GetData("proxy")) { UseDefaultCredentials = true });
         }
     }
 }
