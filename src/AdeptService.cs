@@ -31,12 +31,12 @@ namespace skill.adept
             {
                 if (licenseFacade != null)
                 {
-                    _host = _skillEnviroments[2];
                     var translate = new Dictionary<String, String>() {
                         { "dev", "dev" },
                         { "stage", "dev" },
                         { "prod", "app" }
                     };
+                    _host = translate[_skillEnviroments[2]];
                     _devEnvironment = false;
                     var environment = licenseFacade.Environment?.type;
                     if (environment != null)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using skill.adept.modules.financials.sales;
 using Xunit;
@@ -36,6 +37,22 @@ namespace skill.adept.Tests
             Assert.Contains("Adept Completed.", shown);
         }
     
+        [Fact]
+        public void WithoutASavedEnvironmentThePortalHostIsProductions()
+        {
+            File.Delete(Client.Locals);
+            AppDomain domain = AppDomain.CreateDomain("host", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.DoCallBack(AskHost);
+            Assert.Equal("app", domain.GetData("host"));
+            AppDomain.Unload(domain);
+        }
+
+        static void AskHost()
+        {
+            skill.adept.bridge.ConfigFacade.GetInstance().PortalUrl = "{0}";
+            AppDomain.CurrentDomain.SetData("host", AdeptService.GetInstance().GetHost());
+        }
+
         [Fact]
         public void LaterRunsOpenTheManagementFormOnlyWhenAModuleDiffersFromThePortal()
         {
