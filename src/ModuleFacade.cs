@@ -388,6 +388,7 @@ namespace skill.adept
 						chunk = 0,
 						Type = "Dev"
 					});
+					File.Delete(path);
 					MessageBox.Show(ex.Message);
 					LoadFiles(checkDb: false);
 				}
@@ -400,6 +401,7 @@ namespace skill.adept
 						chunk = 0,
 						Type = "Dev"
 					});
+					File.Delete(path);
 					MessageBox.Show(ex2.Message);
 					LoadFiles(checkDb: false);
 				}
@@ -421,7 +423,7 @@ namespace skill.adept
 					if (!(item.Replace(".dll", ".json") == "skill.adept.bridge.json"))
 					{
 						EAdpMode eAdpMode = EAdpMode.ADDON;
-						if (ConfigFacade.GetInstance().AddOnPath == folder)
+						if (ConfigFacade.GetInstance().AddOnPath != folder)
 						{
 							eAdpMode = ((ConfigFacade.GetInstance().DevPath != folder) ? EAdpMode.LIB : EAdpMode.DEV);
 						}

@@ -34,12 +34,16 @@ namespace skill.adept.Tests
         public void StartDownloadsExtractsAndRecordsEachModuleAndASecondRunDownloadsNothing()
         {
             string url = Portal();
+            Directory.CreateDirectory(Path.Combine(_root, "addon"));
+            File.WriteAllText(Path.Combine(_root, "addon", "tool.dll"), "");
+            Directory.CreateDirectory(Path.Combine(_root, "dev"));
+            File.WriteAllText(Path.Combine(_root, "dev", "draft.dll"), "");
             string first = Run(url, "--noupdate");
             Assert.Contains("downloading sales 1.2 chunks 1..", first);
             Assert.Contains("--noupdate, the add-on is not started", first);
             Assert.Equal(_lib, File.ReadAllBytes(Path.Combine(_root, "lib", "sales.dll")));
             Assert.Equal("<%= invoice.number %>", File.ReadAllText(Path.Combine(_root, "dev", "view.js")));
-            Assert.Equal("sales 1.2 Lib, view 1.0 Dev", Rows(Modules));
+            Assert.Equal("draft 0.0 Dev, sales 1.2 Lib, tool 0.0 AddOn, view 1.0 Dev", Rows(Modules));
 
             Assert.DoesNotContain("downloading", Run(url, "--safeupdate"));
         }
@@ -55,6 +59,28 @@ namespace skill.adept.Tests
             Assert.Contains("downloading sales 1.3", second);
             Assert.DoesNotContain("downloading view", second);
             Assert.Equal("sales 1.3 Lib, view 1.0 Dev", Rows(Modules));
+        }
+
+        [Fact]
+        public void ModulesOfTheOldModuleFileAreRecordedAtTheFirstRunSoItsPagesAreNotFetchedAgain()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "data"));
+            File.WriteAllText(Path.Combine(_root, "data", "modules.json"), "[{\"name\":\"view\",\"version\":\"1.0\",\"type\":\"Dev\",\"chunks\":1}]");
+            string first = Run(Portal(), "--noupdate");
+            Assert.Contains("downloading sales", first);
+            Assert.DoesNotContain("downloading view", first);
+        }
+
+        [Fact]
+        public void ABrokenArchiveInTheDataFolderIsDiscardedWhenItFailsToExtract()
+        {
+            string broken = Path.Combine(_root, "data", "old.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(broken));
+            File.WriteAllText(broken, "not a zip");
+            // With no display the error box cannot open and the run ends there; after its OK the
+            // folder is read again, so the archive must be gone by then.
+            Run(Portal(), "--noupdate", display: false);
+            Assert.False(File.Exists(broken));
         }
 
         [Fact]
@@ -109,9 +135,11 @@ namespace skill.adept.Tests
             AppDomain.CurrentDomain.SetData("proxy", $"{proxy.Address} {credential?.UserName}|{credential?.Password}");
         }
 
-        string Run(string url, string args, Func<string, bool> stop = null)
+        string Run(string url, string args, Func<string, bool> stop = null, bool display = true)
         {
             var info = new ProcessStartInfo("mono", $"\"{Exe}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true };
+            if (!display)
+                info.EnvironmentVariables.Remove("DISPLAY");
             Env(url, (name, value) => info.EnvironmentVariables[name] = value);
             var output = new StringBuilder();
             var done = new System.Threading.ManualResetEventSlim();
