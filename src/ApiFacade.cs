@@ -36,8 +36,9 @@ namespace skill.adept
                 HttpResult getResult = await utils.GetDataWithBearer();
                 response = getResult.Content;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Helpers.Log(ex.Message, null);
             }
 
             try
@@ -71,8 +72,9 @@ namespace skill.adept
                 HttpResult getResult = await utils.GetDataWithBearer();
                 response = getResult.Content;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Helpers.Log(ex.Message, null);
             }
 
             try

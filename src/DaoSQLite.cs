@@ -276,6 +276,7 @@ namespace skill.adept
 				}
 				catch (Exception)
 				{
+					throw;
 				}
 			}
 			reader.Close();

@@ -83,7 +83,7 @@ namespace skill.adept
                     }
                     catch(Exception ex)
                     {
-                        Console.Write(ex.Message);
+                        Helpers.Log(ex.Message);
                     }
                 }
 

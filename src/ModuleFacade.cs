@@ -54,7 +54,7 @@ namespace skill.adept
 							_versions.modules.Add(item2);
 						}
 						DtoModule chunk;
-						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.name) != null)
+						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.name).Exists)
 						{
 							IEnumerable<DtoModule> source = _versions.modules.Where((DtoModule x) => x.name == item.name && x.type == item.Type);
 							if (source.Count((DtoModule x) => true) != 0)

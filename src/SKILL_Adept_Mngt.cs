@@ -283,7 +283,7 @@ namespace skill.adept
 
         public void Execute(SapB1Args args)
         {
-            if (String.IsNullOrEmpty(args.ItemArgs.ItemUID)) return;
+            if (String.IsNullOrEmpty(args.ItemArgs.ItemUID) && args.ItemArgs.EventType != BoEventTypes.et_FORM_LOAD) return;
 
             if (args.ItemArgs.EventType == BoEventTypes.et_FORM_LOAD)
             {
