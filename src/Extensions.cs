@@ -11,7 +11,7 @@ namespace skill.adept
             return new HttpMethod(method.ToString());
         }
 
-        public static HttpUtils ApiCloud(this string url, WebProxy proxy = null)
+        public static HttpUtils ApiCloud(this string url, WebProxy proxy)
         {
             return new HttpUtils(url, proxy);
         }
