@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using skill.adept.bridge;
 namespace skill.adept
@@ -17,25 +16,21 @@ namespace skill.adept
 
 		private bool _doVaccum;
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		static DaoSQLite()
 		{
 			_instance = new DaoSQLite();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private DaoSQLite()
 		{
 			Start();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static DaoSQLite GetInstance()
 		{
 			return _instance;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private List<string> GetDbScript()
 		{
 			List<string> list = new List<string>();
@@ -51,7 +46,6 @@ namespace skill.adept
 			return list;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void Start()
 		{
 			Directory.CreateDirectory(ConfigFacade.GetInstance().DataPath);
@@ -66,7 +60,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void VacuumDb()
 		{
 			if (_doVaccum)
@@ -80,7 +73,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void CleanLicense()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -89,7 +81,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SaveLicense(List<AdpLicense> data)
 		{
 			data.ForEach(delegate(AdpLicense item)
@@ -104,7 +95,6 @@ namespace skill.adept
 			});
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public List<AdpLicense> GetLicenses()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -126,7 +116,6 @@ namespace skill.adept
 			return list;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SaveEnvironment(AdpEnvironment data)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -136,7 +125,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public AdpEnvironment GetEnvironment()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -158,7 +146,6 @@ namespace skill.adept
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SaveModule(AdpModule data)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -168,7 +155,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void DeleteModule(AdpModule data)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -178,7 +164,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public List<AdpModule> GetModules()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -209,7 +194,6 @@ namespace skill.adept
 			return list;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SaveChunk(AdpChunk data)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -219,7 +203,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public List<AdpModule> GetChunks()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -242,7 +225,6 @@ namespace skill.adept
 			return list;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetStartChunk(string bundle)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -260,7 +242,6 @@ namespace skill.adept
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public StringBuilder GetFileContent(string bundle)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -285,7 +266,6 @@ namespace skill.adept
 			return stringBuilder;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SaveProxy(AdpProxy data)
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);
@@ -295,7 +275,6 @@ namespace skill.adept
 			dbConnection.CloseConnection();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public AdpProxy GetProxy()
 		{
 			DbConnection dbConnection = new DbConnection(_connectionString);

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SQLite;
-using System.Runtime.CompilerServices;
 namespace skill.adept
 {
 	internal class DbConnection
@@ -16,14 +15,12 @@ namespace skill.adept
 
 		public SQLiteCommand Command
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return _command;
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public DbConnection(string connectionString)
 		{
 			_connectionString = connectionString;
@@ -31,7 +28,6 @@ namespace skill.adept
 			_command = _connection.CreateCommand();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OpenConnection()
 		{
 			if (_connection.State != ConnectionState.Open)
@@ -40,7 +36,6 @@ namespace skill.adept
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void CloseConnection()
 		{
 			if (_dataReader != null && !_dataReader.IsClosed)
@@ -52,21 +47,18 @@ namespace skill.adept
 			_connection.Dispose();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int ExecuteScalar()
 		{
 			OpenConnection();
 			return Convert.ToInt32(_command.ExecuteScalar());
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int ExecuteNonQuery()
 		{
 			OpenConnection();
 			return _command.ExecuteNonQuery();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public SQLiteDataReader GetReader()
 		{
 			OpenConnection();

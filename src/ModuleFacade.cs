@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -28,7 +27,6 @@ namespace skill.adept
 
 		public DtoModuleCollection Versions
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				if (_versions == null)
@@ -76,25 +74,21 @@ namespace skill.adept
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		static ModuleFacade()
 		{
 			_instance = new ModuleFacade();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private ModuleFacade()
 		{
 			Load();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static ModuleFacade GetInstance()
 		{
 			return _instance;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void Load()
 		{
 			_api = new List<AdpModule>();
@@ -105,7 +99,6 @@ namespace skill.adept
 			InitModulesFromFolder(ConfigFacade.GetInstance().AddOnPath);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SetData(List<AdpModule> content)
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Parse module from api", TraceEventType.Information);
@@ -114,13 +107,11 @@ namespace skill.adept
 			LoadFiles(checkDb: true);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void GetChunks()
 		{
 			_chunks = DaoSQLite.GetInstance().GetChunks();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void GetVersions()
 		{
 			_database = DaoSQLite.GetInstance().GetModules();
@@ -164,7 +155,6 @@ namespace skill.adept
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void LoadFiles(bool checkDb)
 		{
 			if (_corruptedFile)
@@ -261,7 +251,6 @@ namespace skill.adept
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void RemoveFiles()
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to include new modules", TraceEventType.Information);
@@ -307,7 +296,6 @@ namespace skill.adept
 			});
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void ExportFiles()
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extract files [1/2]" + ConfigFacade.GetInstance().DataPath, TraceEventType.Information);
@@ -409,7 +397,6 @@ namespace skill.adept
 			_database = DaoSQLite.GetInstance().GetModules();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void InitModulesFromFolder(string folder)
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Populate module data from " + folder, TraceEventType.Information);
@@ -433,7 +420,6 @@ namespace skill.adept
 			});
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void InitAddOns()
 		{
 			LogMessageParser.GetInstance().LoadAddOn();

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -16,7 +15,6 @@ namespace skill.adept
 
 		public AdpProxy DbProxy
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				if (_dbProxy == null)
@@ -27,31 +25,26 @@ namespace skill.adept
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		static ProxyService()
 		{
 			_instance = new ProxyService();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private ProxyService()
 		{
 			Load();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static ProxyService GetInstance()
 		{
 			return _instance;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void Load()
 		{
 			_dbProxy = DaoSQLite.GetInstance().GetProxy();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public WebProxy Get()
 		{
 			if (_dbProxy == null)
@@ -118,7 +111,6 @@ namespace skill.adept
 			return new WebProxy();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Save(AdpProxy data)
 		{
 			DaoSQLite.GetInstance().SaveProxy(data);
