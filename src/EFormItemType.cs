@@ -1,11 +1,3 @@
-using System.Windows.Forms;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.IO.Compression;
-using System.Management;
-using skill.adept;
-
 namespace skill.adept
 {
 	internal enum EFormItemType

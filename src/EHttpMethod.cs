@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using Newtonsoft.Json;
-
 namespace skill.adept
 {
 	internal enum EHttpMethod
