@@ -40,7 +40,7 @@ namespace skill.adept
 				{
 					_database.ForEach(delegate(AdpModule item)
 					{
-						if (_versions.modules.Count((DtoModule x) => true) == 0)
+						if (_versions.modules.Count == 0)
 						{
 							DtoModule dtoModule = new DtoModule();
 							dtoModule.name = item.name;
@@ -48,14 +48,12 @@ namespace skill.adept
 							dtoModule.branch = item.Branch;
 							dtoModule.flagged = item.Flagged;
 							dtoModule.type = item.Type;
-							DtoModule item2 = dtoModule;
-							_versions.modules.Add(item2);
+							_versions.modules.Add(dtoModule);
 						}
-						DtoModule chunk;
 						if (new FileInfo(ConfigFacade.GetInstance().DataPath + "/" + item.name).Exists)
 						{
 							IEnumerable<DtoModule> source = _versions.modules.Where((DtoModule x) => x.name == item.name && x.type == item.Type);
-							if (source.Count((DtoModule x) => true) != 0)
+							if (source.Count() != 0)
 							{
 								return;
 							}
@@ -65,8 +63,7 @@ namespace skill.adept
 							dtoModule2.branch = item.Branch;
 							dtoModule2.flagged = item.Flagged;
 							dtoModule2.type = item.Type;
-							chunk = dtoModule2;
-							_versions.modules.Add(chunk);
+							_versions.modules.Add(dtoModule2);
 						}
 					});
 				}
@@ -165,30 +162,30 @@ namespace skill.adept
 			{
 				GetChunks();
 			}
-			List<AdpModule> list = new List<AdpModule>();
+			List<AdpModule> toDownload = new List<AdpModule>();
 			if (!ConfigFacade.GetInstance().IsFirstTime)
 			{
 				_api.ForEach(delegate(AdpModule item)
 				{
-					AdpModule adpModule = _database.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
-					if (!(item.Type == "Dev"))
+					AdpModule stored = _database.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
+					if (item.Type != "Dev")
 					{
-						if (adpModule == null || item.version != adpModule.version)
+						if (stored == null || item.version != stored.version)
 						{
-							list.Add(item);
+							toDownload.Add(item);
 						}
 					}
 					else if (_chunks.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type) == null)
 					{
-						list.Add(item);
+						toDownload.Add(item);
 					}
 				});
 			}
 			else
 			{
-				list = _api;
+				toDownload = _api;
 			}
-			if (list.Count == 0)
+			if (toDownload.Count == 0)
 			{
 				if (Environment.GetCommandLineArgs().Length > 1 && (Environment.GetCommandLineArgs()[1] == "--noupdate" || Environment.GetCommandLineArgs()[1] == "--safeupdate"))
 				{
@@ -199,20 +196,20 @@ namespace skill.adept
 				Environment.Exit(0);
 				return;
 			}
-			list.ForEach(delegate(AdpModule item)
+			toDownload.ForEach(delegate(AdpModule item)
 			{
 				Thread.Sleep(1);
-				AdpModule adpModule3 = _chunks.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
-				if (adpModule3 != null && adpModule3.LastChunk == item.chunks)
+				AdpModule received = _chunks.FirstOrDefault((AdpModule x) => x.name == item.name && x.Type == item.Type);
+				if (received != null && received.LastChunk == item.chunks)
 				{
 					return;
 				}
-				int chunk = (adpModule3 == null) ? 1 : (adpModule3.LastChunk + 1);
+				int chunk = (received == null) ? 1 : (received.LastChunk + 1);
 				using OperatorFacade operatorFacade = new OperatorFacade(chunk);
-				ModuleBase moduleBase = operatorFacade.Do(item);
-				if (moduleBase != null)
+				ModuleBase failure = operatorFacade.Do(item);
+				if (failure != null)
 				{
-					MessageBox.Show("Error to download " + item.name + " | error: " + moduleBase.cause, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+					MessageBox.Show("Error to download " + item.name + " | error: " + failure.cause, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					Environment.Exit(0);
 				}
 			});
@@ -254,9 +251,9 @@ namespace skill.adept
 		private void RemoveFiles()
 		{
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to include new modules", TraceEventType.Information);
-			List<IGrouping<string, AdpModule>> list = (from item in _api
+			List<IGrouping<string, AdpModule>> groups = (from item in _api
 				group item by item.name).ToList();
-			list.ForEach(delegate(IGrouping<string, AdpModule> group)
+			groups.ForEach(delegate(IGrouping<string, AdpModule> group)
 			{
 				if (group.Count() > 1)
 				{
@@ -280,17 +277,17 @@ namespace skill.adept
 				}
 			});
 			GetVersions();
-			List<AdpModule> list2 = (from item in _database
+			List<AdpModule> missingLibs = (from item in _database
 				where !moduleListFromFolder.Contains(item.name + ".dll")
 				where item.Type == "Lib"
 				where !_api.Any((AdpModule x) => x.name == item.name && x.Type == item.Type)
 				select item).ToList();
-			list2.ForEach(delegate(AdpModule item)
+			missingLibs.ForEach(delegate(AdpModule item)
 			{
 				File.Delete(item.Path + "/" + item.name + ".dll");
 			});
-			List<AdpModule> list3 = _database.Where((AdpModule item) => moduleListFromFolder.Contains(item.name + ".dll") && item.Type == "Lib" && !_api.Any((AdpModule x) => x.name == item.name && x.Type == item.Type)).ToList();
-			list3.ForEach(delegate(AdpModule item)
+			List<AdpModule> foundLibs = _database.Where((AdpModule item) => moduleListFromFolder.Contains(item.name + ".dll") && item.Type == "Lib" && !_api.Any((AdpModule x) => x.name == item.name && x.Type == item.Type)).ToList();
+			foundLibs.ForEach(delegate(AdpModule item)
 			{
 				DaoSQLite.GetInstance().DeleteModule(item);
 			});
@@ -307,52 +304,34 @@ namespace skill.adept
 					using ZipArchive zipArchive = ZipFile.Open(new FileInfo(path).FullName, ZipArchiveMode.Read);
 					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extract file [2/2]" + zipArchive.Entries.First().Name, TraceEventType.Information);
 					ZipArchiveEntry zipArchiveEntry = zipArchive.Entries.FirstOrDefault((ZipArchiveEntry zip) => new FileInfo(zip.Name).Extension == ".dll" || new FileInfo(zip.Name).Extension == ".js" || new FileInfo(zip.Name).Extension == ".ejs");
-					ZipArchiveEntry zipArchiveEntry2 = zipArchive.Entries.SingleOrDefault((ZipArchiveEntry zip) => new FileInfo(zip.Name).Extension == ".json");
+					ZipArchiveEntry descriptorEntry = zipArchive.Entries.SingleOrDefault((ZipArchiveEntry zip) => new FileInfo(zip.Name).Extension == ".json");
 					if (zipArchiveEntry == null)
 					{
 						continue;
 					}
 					AdpModule item = null;
-					if (zipArchiveEntry2 != null)
+					if (descriptorEntry != null)
 					{
-						using StreamReader streamReader = new StreamReader(zipArchiveEntry2.Open());
+						using StreamReader streamReader = new StreamReader(descriptorEntry.Open());
 						string value = streamReader.ReadToEnd();
 						item = JsonConvert.DeserializeObject<AdpModule>(value);
 						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to SaveModule" + item.name, TraceEventType.Information);
 						DaoSQLite.GetInstance().SaveModule(item);
 					}
-					string name;
-					if (zipArchiveEntry.Name.Contains(".js"))
-					{
-						name = zipArchiveEntry.Name;
-					}
-					else
-					{
-						string name2;
-						if (!zipArchiveEntry.Name.Contains(".ejs"))
-						{
-							name2 = zipArchiveEntry.Name;
-						}
-						else
-						{
-							name = zipArchiveEntry.Name;
-							name2 = name;
-						}
-						name = name2;
-					}
-					string text = ConfigFacade.GetInstance().DevPath + "/" + name;
+					string name = zipArchiveEntry.Name;
+					string target = ConfigFacade.GetInstance().DevPath + "/" + name;
 					if (zipArchiveEntry.Name.Contains(".dll"))
 					{
-						text = ConfigFacade.GetInstance().LibPath + "/" + name;
+						target = ConfigFacade.GetInstance().LibPath + "/" + name;
 					}
-					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + text, TraceEventType.Information);
-					zipArchiveEntry.ExtractToFile(text, overwrite: true);
+					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + target, TraceEventType.Information);
+					zipArchiveEntry.ExtractToFile(target, overwrite: true);
 					if (zipArchiveEntry.Name.Contains("ejs"))
 					{
-						string text2 = text.Replace(".ejs", ".js");
-						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + text2, TraceEventType.Information);
-						File.Copy(text, text2, overwrite: true);
-						File.Delete(text);
+						string script = target.Replace(".ejs", ".js");
+						NlogFacade.GetInstance().Logger(LogLevel.Debug, "ModuleFacade: Starting to extractString " + script, TraceEventType.Information);
+						File.Copy(target, script, overwrite: true);
+						File.Delete(target);
 					}
 					if (_corruptedFile)
 					{
@@ -380,7 +359,7 @@ namespace skill.adept
 					MessageBox.Show(ex.Message);
 					LoadFiles(checkDb: false);
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 					DaoSQLite.GetInstance().SaveChunk(new AdpChunk
 					{
@@ -390,7 +369,7 @@ namespace skill.adept
 						Type = "Dev"
 					});
 					File.Delete(path);
-					MessageBox.Show(ex2.Message);
+					MessageBox.Show(ex.Message);
 					LoadFiles(checkDb: false);
 				}
 			}
@@ -407,7 +386,7 @@ namespace skill.adept
 				if (item.EndsWith(".dll"))
 				{
 					bool productInstance = new FileInfo(modulePath + item.Replace(".dll", ".json")).Exists;
-					if (!(item.Replace(".dll", ".json") == "skill.adept.bridge.json"))
+					if (item.Replace(".dll", ".json") != "skill.adept.bridge.json")
 					{
 						EAdpMode eAdpMode = EAdpMode.ADDON;
 						if (ConfigFacade.GetInstance().AddOnPath != folder)
