@@ -52,9 +52,9 @@ namespace skill.adept
 				return null;
 			}
 			NlogFacade.GetInstance().Logger(LogLevel.Debug, "ProxyService: Loading local proxy", TraceEventType.Information);
-			string empty = string.Empty;
+			string password = string.Empty;
 			AdpProxyFto fto = default(AdpProxyFto);
-			bool flag = false;
+			bool hasCredentials = false;
 			if (ProxyService.GetInstance().DbProxy.CredentialsEnable == 1 && ProxyService.GetInstance().DbProxy.CredentialsEncodeFto != null)
 			{
 				try
@@ -62,31 +62,31 @@ namespace skill.adept
 					fto = JsonConvert.DeserializeObject<AdpProxyFto>(Encoding.UTF8.GetString(Convert.FromBase64String(ProxyService.GetInstance().DbProxy.CredentialsEncodeFto)));
 					if (fto.Credentials != null)
 					{
-						flag = true;
+						hasCredentials = true;
 					}
 					if (fto.Login != null)
 					{
-						flag = true;
+						hasCredentials = true;
 					}
 				}
 				catch (Exception)
 				{
-					flag = false;
+					hasCredentials = false;
 				}
 			}
-			if (flag)
+			if (hasCredentials)
 			{
 				if (fto.Credentials != null && fto.Credentials.Length == 64)
 				{
-					empty = fto.Credentials;
+					password = fto.Credentials;
 				}
 				else
 				{
 					NlogFacade.GetInstance().Logger(LogLevel.Debug, "ProxyService: Encrypting password", TraceEventType.Information);
-					empty = BitConverter.ToString(new GostDigest(new KeyParameter(Encoding.UTF8.GetBytes(ConfigFacade.GetInstance().GostKeyHmac))).ComputeHmac(Encoding.UTF8.GetBytes(fto.Password))).Replace("-", "").ToLower();
+					password = BitConverter.ToString(new GostDigest(new KeyParameter(Encoding.UTF8.GetBytes(ConfigFacade.GetInstance().GostKeyHmac))).ComputeHmac(Encoding.UTF8.GetBytes(fto.Password))).Replace("-", "").ToLower();
 				}
 			}
-			NetworkCredential credentials = (empty != string.Empty) ? new NetworkCredential(fto.Login, empty) : null;
+			NetworkCredential credentials = (password != string.Empty) ? new NetworkCredential(fto.Login, password) : null;
 			if (ProxyService.GetInstance().DbProxy.ManualProxy == 1 || ProxyService.GetInstance().DbProxy.AutomaticProxy == 1)
 			{
 				if (ProxyService.GetInstance().DbProxy.ManualProxy == 1)
@@ -101,7 +101,7 @@ namespace skill.adept
 					Credentials = credentials
 				};
 			}
-			if (empty != string.Empty)
+			if (password != string.Empty)
 			{
 				return new WebProxy
 				{
