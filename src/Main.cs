@@ -24,7 +24,6 @@ namespace skill.adept
             {
                 // Create Form Object
                 SKILL_Adept_Mngt _form = new SKILL_Adept_Mngt();
-                SapB1Args _args = new SapB1Args { Form = null };
 
                 DirectoryInfo dir = new DirectoryInfo(Environment.CurrentDirectory);
                 var subdirectoryEntries = dir.GetDirectories("skill.adept.*");
@@ -61,19 +60,19 @@ namespace skill.adept
                     {
                         // Restore Module Folders with patch changed while is closed
                         HttpUtils utils = new HttpUtils(string.Format(ConfigFacade.GetInstance().PortalUrl, "app") + "modules/allHash");
-                        var aux = utils.GetData();
-                        Dictionary<string, object> moduleList = JsonConvert.DeserializeObject<Dictionary<string, object>>(aux);
+                        var hashes = utils.GetData();
+                        Dictionary<string, object> moduleList = JsonConvert.DeserializeObject<Dictionary<string, object>>(hashes);
 
-                        foreach (var service in moduleList.Select(m => m.Key))
+                        foreach (var module in moduleList.Select(m => m.Key))
                         {
-                            AdeptService main = AdeptService.GetInstance();
-                            string url = $"{main.GetHost()}api/modules/{service}/hash";
+                            AdeptService service = AdeptService.GetInstance();
+                            string url = $"{service.GetHost()}api/modules/{module}/hash";
 
                             HttpUtils serviceUtils = new HttpUtils(url);
                             var moduleData = serviceUtils.GetData();
-                            ModuleHash chunk = JsonConvert.DeserializeObject<ModuleHash>(moduleData);
-                            Boolean isLatestVersion = Utils.findIfModuleIsLatestVersion(service, chunk.hash);
-                            Debug.WriteLine(service + " - New Server version: " + chunk.hash + " is latest version? " + isLatestVersion);
+                            ModuleHash moduleHash = JsonConvert.DeserializeObject<ModuleHash>(moduleData);
+                            Boolean isLatestVersion = Utils.findIfModuleIsLatestVersion(module, moduleHash.hash);
+                            Debug.WriteLine(module + " - New Server version: " + moduleHash.hash + " is latest version? " + isLatestVersion);
                             if (!isLatestVersion)
                             {
                                 _form.OpenForm();
