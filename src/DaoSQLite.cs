@@ -87,9 +87,7 @@ namespace skill.adept
 			{
 				DbConnection dbConnection = new DbConnection(_connectionString);
 				dbConnection.Command.CommandText = "INSERT OR REPLACE INTO License (\"name\",\"type\",\"desc\") VALUES (@NAME,@TYPE,@DESC)";
-				SQLiteCommand command = dbConnection.Command;
-				object[] values = new object[3] { item.module, item.type, item.Description };
-				command.BindValues(new string[3] { "NAME", "TYPE", "DESC" }, values);
+				dbConnection.Command.BindValues(new string[3] { "NAME", "TYPE", "DESC" }, item.module, item.type, item.Description);
 				dbConnection.ExecuteNonQuery();
 				dbConnection.CloseConnection();
 			});
@@ -180,10 +178,10 @@ namespace skill.adept
 					Branch = reader["branch"].ToString()
 				};
 				adpModule.chunks = int.Parse(reader["chunks"].ToString());
-				string _Flagged = reader["flagged"].ToString();
-				if (!string.IsNullOrEmpty(_Flagged))
+				string flagged = reader["flagged"].ToString();
+				if (!string.IsNullOrEmpty(flagged))
 				{
-					adpModule.Flagged = _Flagged;
+					adpModule.Flagged = flagged;
 				}
 				adpModule.Type = reader["type"].ToString();
 				list.Add(adpModule);

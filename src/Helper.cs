@@ -91,9 +91,9 @@ namespace skill.adept
         public static string ToBase64Decode(string base64EncodedText)
         {
             byte[] bytes = Convert.FromBase64String(base64EncodedText);
-            string base64 = Encoding.ASCII.GetString(bytes);
+            string text = Encoding.ASCII.GetString(bytes);
 
-            return base64;
+            return text;
         }
 
         /// <summary>

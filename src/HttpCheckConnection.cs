@@ -65,7 +65,7 @@ namespace skill.adept
 
             // Blocks the calling thread on the request. A failed request surfaces from Wait as an
             // AggregateException, not as one of the messages above.
-            Task<HttpResult> downloadResult = HttpCheckConnection.GetInstance()._url.ApiCloud(proxy).Get();
+            Task<HttpResult> downloadResult = this._url.ApiCloud(proxy).Get();
             downloadResult.Wait();
 
             Console.WriteLine(downloadResult.Result.StatusCode.ToString());

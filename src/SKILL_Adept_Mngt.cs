@@ -262,7 +262,6 @@ namespace skill.adept
 
                     saved = true;
 
-                    AdeptService service = AdeptService.GetInstance();
                     ApiFacade.GetInstance().StartData();
                 }
                 catch (Exception ex)
